@@ -1,0 +1,10 @@
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.Win32;
+using NetFwTypeLib;
+
+namespace TechKit.App.ScanSetup;
+
+/// <summary>
+/// Unknown is member zero, so it is the default value.
+/// </summary>
+public enum ScanSetupStatus { Unknown, Ok, Warning, Error, Info }
