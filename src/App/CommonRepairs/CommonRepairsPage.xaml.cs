@@ -6,23 +6,31 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using TechKit.App.Automation;
-using TechKit.App.Backup;
 
 namespace TechKit.App.CommonRepairs;
 
 /// <summary>One of the technician's scripted repair and configuration actions.</summary>
-public sealed record CommonRepairAction(
-    string Group,
-    string Title,
-    string Detail,
-    string ScriptName,
-    CommonRepairTargetKind TargetKind,
-    bool RequiresAdministrator,
-    string Risk,
-    string Duration,
-    string? Confirmation = null)
+public sealed class CommonRepairAction(
+    string group,
+    string title,
+    string detail,
+    string scriptName,
+    CommonRepairTargetKind targetKind = CommonRepairTargetKind.None,
+    bool requiresAdministrator = false,
+    string impact = "",
+    string expectedTime = "",
+    string? confirmation = null)
 {
+    public string Group { get; } = group;
+    public string Title { get; } = title;
+    public string Detail { get; } = detail;
+    public string ScriptName { get; } = scriptName;
+    public CommonRepairTargetKind TargetKind { get; } = targetKind;
+    public bool RequiresAdministrator { get; } = requiresAdministrator;
+    public string Risk { get; } = impact;
+    public string Duration { get; } = expectedTime;
+    public string? Confirmation { get; } = confirmation;
+
     /// <summary>
     /// Publisher is required only for this exact, case-sensitive script name.
     /// </summary>

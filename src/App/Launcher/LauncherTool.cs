@@ -326,7 +326,7 @@ public sealed class LauncherTool : INotifyPropertyChanged
     /// </summary>
     [JsonIgnore]
     public bool IsResponseShortcut =>
-        ResponseShortcut is ResponseShortcutMode.Connectivity or ResponseShortcutMode.RemoteSupport;
+        ResponseShortcut is ResponseShortcutMode.BeforeRepair or ResponseShortcutMode.AfterRepair;
 
     /// <summary>True for the built-in Windows icon</summary>
     private bool IsWindowsIcon => BuiltInIcon.Equals("Win", StringComparison.OrdinalIgnoreCase);

@@ -82,7 +82,7 @@ public partial class RuntimeSetupWindow : Window
             CloseButton.IsEnabled = true;
             CloseButton.Content = "Restart TechKit"; return;
         }
-        if (!result.Success)
+        if (!result.Completed)
         {
             CloseButton.IsEnabled = true;
             InstallButton.IsEnabled = true;

@@ -124,10 +124,10 @@ public static class DesktopResults {
     }
     public static IEnumerable<string> Findings(DesktopRun r, DesktopRun? before) {
         // Only amber and red assessments become prompts.
-        foreach (var c in new[]{DesktopAssessment.Cpu(r),DesktopAssessment.Memory(r),DesktopAssessment.Disk(r)}) if (c.Level is DesktopAssessment.Level.Amber or DesktopAssessment.Level.Red) yield return $"{c.Label}: {c.Reason}";
+        foreach (var c in new[]{DesktopAssessment.Cpu(r),DesktopAssessment.Memory(r),DesktopAssessment.Disk(r)}) if (c.Level is DesktopAssessment.Level.Warning or DesktopAssessment.Level.High) yield return $"{c.Label}: {c.Reason}";
         if (r.BackgroundActivity) yield return "Settling could not establish a quiet background (activity or unavailable counters); inspect the recorded baseline and repeat after maintenance/startup activity has subsided.";
         foreach (var m in r.Tasks.Where(t=>!Completed(t))) yield return $"{m.Id}: {m.Status}; {m.Method}";
-        foreach (var m in r.Tasks.Where(Completed)) { var rating=DesktopAssessment.Task(m); if (rating.Level is DesktopAssessment.Level.Amber or DesktopAssessment.Level.Red) yield return $"{DesktopSummary.TaskName(m.Id)}: {rating.Label}; {rating.Reason}"; }
+        foreach (var m in r.Tasks.Where(Completed)) { var rating=DesktopAssessment.Task(m); if (rating.Level is DesktopAssessment.Level.Warning or DesktopAssessment.Level.High) yield return $"{DesktopSummary.TaskName(m.Id)}: {rating.Label}; {rating.Reason}"; }
         // This needs at least three trials, a slowest trial of 200 ms or more, and a slowest above
         // 1.5× the fastest. The fastest is floored at 1 ms so a zero trial still compares.
         // Example: 120, 150, 240 is flagged, because 240 > 180.
