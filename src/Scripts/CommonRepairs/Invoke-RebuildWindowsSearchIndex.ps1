@@ -23,15 +23,19 @@ if ($service.Status -ne 'Stopped') {
     $service.WaitForStatus('Stopped', [TimeSpan]::FromSeconds(60))
 }
 
-# Also tells the service to reinitialise the index when it starts.
-Set-ItemProperty -LiteralPath $searchKey -Name SetupCompletedSuccessfully -Value 0 -Type DWord
-if (Test-Path -LiteralPath $indexFolder) {
-    $items = @(Get-ChildItem -LiteralPath $indexFolder -Force)
-    $items | Remove-Item -Recurse -Force
-    Write-Output "Deleted the index database: $($items.Count) item(s) removed from $indexFolder."
+try {
+    # Also tells the service to reinitialise the index when it starts.
+    Set-ItemProperty -LiteralPath $searchKey -Name SetupCompletedSuccessfully -Value 0 -Type DWord
+    if (Test-Path -LiteralPath $indexFolder) {
+        $items = @(Get-ChildItem -LiteralPath $indexFolder -Force)
+        $items | Remove-Item -Recurse -Force
+        Write-Output "Deleted the index database: $($items.Count) item(s) removed from $indexFolder."
+    }
+    else { Write-Output 'The index folder did not exist; the index is created when the service starts.' }
 }
-else { Write-Output 'The index folder did not exist; the index is created when the service starts.' }
-
-Start-Service -Name WSearch
+finally {
+    # The service is started again even when the deletion failed, so search is not left stopped.
+    Start-Service -Name WSearch
+}
 $service.Refresh()
 Write-Output "Windows Search is $($service.Status). Windows is re-indexing; search results stay incomplete until it finishes."
