@@ -31,7 +31,7 @@ foreach ($user in (Get-ChildItem -LiteralPath (Split-Path $env:PUBLIC) -Director
     foreach ($sub in 'AppData\Local', 'AppData\LocalLow', 'AppData\Roaming') { $roots += Join-Path $user.FullName $sub }
 }
 $folders = @($roots | Where-Object { $_ -and (Test-Path -LiteralPath $_) } | Select-Object -Unique |
-    ForEach-Object { Get-ChildItem -LiteralPath $_ -Directory -Force -ErrorAction SilentlyContinue } | Where-Object { $_.Name -match $folderName })
+    ForEach-Object { Get-ChildItem -LiteralPath $_ -Directory -Force -ErrorAction SilentlyContinue } | Where-Object { $_.Name -match $folderName -and -not ($_.Attributes -band [IO.FileAttributes]::ReparsePoint) })
 $taskRoot = Join-Path $env:SystemRoot 'System32\Tasks'
 $tasks = @(Get-ChildItem -LiteralPath $taskRoot -Recurse -Force -ErrorAction SilentlyContinue | Where-Object { $_.Name -match $active })
 $tasks = @($tasks | Where-Object { $item = $_; -not ($tasks | Where-Object { $item.FullName.StartsWith($_.FullName + '\') }) })

@@ -1,0 +1,12 @@
+<#
+.SYNOPSIS
+Shows the boot manager and boot loader entries of the active boot configuration (bcdedit /enum). Changes nothing.
+#>
+[CmdletBinding()]
+param()
+
+& bcdedit.exe /enum
+if ($LASTEXITCODE -ne 0) {
+    Write-Output "bcdedit /enum failed with exit code $LASTEXITCODE."
+    exit $LASTEXITCODE
+}

@@ -1,0 +1,14 @@
+<#
+.SYNOPSIS
+Disables the Windows Recovery Environment for partition or recovery maintenance, then shows its configuration.
+#>
+[CmdletBinding()]
+param()
+
+& reagentc.exe /disable
+if ($LASTEXITCODE -ne 0) {
+    Write-Output "reagentc /disable failed with exit code $LASTEXITCODE."
+    exit $LASTEXITCODE
+}
+Write-Output 'Changed: Windows Recovery Environment disabled. Run "Enable Windows RE" when the maintenance is complete.'
+& reagentc.exe /info

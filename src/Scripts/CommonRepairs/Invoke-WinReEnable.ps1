@@ -1,0 +1,14 @@
+<#
+.SYNOPSIS
+Enables the Windows Recovery Environment for the running Windows installation, then shows its configuration.
+#>
+[CmdletBinding()]
+param()
+
+& reagentc.exe /enable
+if ($LASTEXITCODE -ne 0) {
+    Write-Output "reagentc /enable failed with exit code $LASTEXITCODE. Check that the recovery image (Winre.wim) is present."
+    exit $LASTEXITCODE
+}
+Write-Output 'Changed: Windows Recovery Environment enabled.'
+& reagentc.exe /info

@@ -1,0 +1,12 @@
+<#
+.SYNOPSIS
+Shows the Windows Recovery Environment configuration (reagentc /info). Changes nothing.
+#>
+[CmdletBinding()]
+param()
+
+& reagentc.exe /info
+if ($LASTEXITCODE -ne 0) {
+    Write-Output "reagentc /info failed with exit code $LASTEXITCODE."
+    exit $LASTEXITCODE
+}
