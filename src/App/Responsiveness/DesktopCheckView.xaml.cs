@@ -49,6 +49,21 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
     bool chooseClassificationFromHistory;
     DesktopRun? before;
 
+    public DesktopCheckViewModel()
+    {
+        // The first history refresh that finds a usable Before run on this PC selects it and
+        // switches to After repair; any choice of mode before that takes precedence.
+        chooseClassificationFromHistory = true;
+        RunCommand = new(async _ => await Run(), _ => !IsRunning && !OtherChecksActive());
+        CancelCommand = new(_ => Cancel(), _ => IsRunning);
+        RefreshCommand = new(_ => Refresh(), _ => !IsRunning);
+        // Opening a window during a run would disturb what is being measured.
+        OpenReportCommand = new(_ => Open(reportDirectory.Length > 0 ? reportDirectory : Path.Combine(EvidenceRoot, "DesktopResponsiveness")), _ => !IsRunning);
+        OpenHtmlReportCommand = new(_ => Open(Path.Combine(reportDirectory, "customer.html")), _ => !IsRunning && reportDirectory.Length > 0);
+        progressTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        progressTimer.Tick += (_, _) => UpdateProgressDisplay();
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
     void Changed([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new(name));
 
@@ -293,7 +308,7 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
         }
     }
 
-    static bool IsUsableBeforeRun(DesktopRun run)
+    internal static bool IsUsableBeforeRun(DesktopRun run)
     {
         // Accepts only the two completed statuses.
         var unavailableChecks = run.Status is "Completed" or "Completed with unavailable tasks/checks";
@@ -337,7 +352,8 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
 
                 Status = text;
             });
-            var selectedTest = SelectedTest == "All" ? null : SelectedTest;
+            // The picker shows titles, while the run compares ids; "All" has no id.
+            var selectedTest = DesktopCatalog.Tests.FirstOrDefault(test => test.ActivityTitle == SelectedTest)?.Id;
             lastRun = await DesktopRunService.RunAsync(EvidenceRoot, Classification, selectedBefore, progress, cancellation.Token, selectedTest);
             // This rebuilds the folder name in the same timestamp-and-RunId form that Refresh
             // sorts on.
@@ -362,6 +378,18 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
             cancellation.Dispose();
             cancellation = null;
             IsRunning = false;
+        }
+    }
+
+    void Open(string path)
+    {
+        try
+        {
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+        }
+        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+        {
+            Status = $"Could not open {path}: {ex.Message}";
         }
     }
 
