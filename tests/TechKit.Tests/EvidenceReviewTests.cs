@@ -23,10 +23,13 @@ public class EvidenceReviewTests : IDisposable
         public Queue<HttpResponseMessage> Replies { get; } = new();
         public List<(HttpRequestMessage Request, string Body)> Sent { get; } = [];
 
-        public void Reply(HttpStatusCode status, string body, string? location = null)
+        /// <summary>
+        /// A final address stands for a redirect the client followed.
+        /// </summary>
+        public void Reply(HttpStatusCode status, string body, string? finalUri = null)
         {
             var response = new HttpResponseMessage(status) { Content = new StringContent(body) };
-            if (location is not null) response.Headers.Location = new Uri(location);
+            if (finalUri is not null) response.RequestMessage = new HttpRequestMessage(HttpMethod.Get, finalUri);
             Replies.Enqueue(response);
         }
 

@@ -127,7 +127,7 @@ internal sealed class CustomerFiles
         if (!string.IsNullOrWhiteSpace(issue)) text.AppendLine($"Issue: {issue.Trim()}");
         if (!string.IsNullOrWhiteSpace(work)) text.AppendLine().AppendLine(work.Trim());
         if (!string.IsNullOrWhiteSpace(followUp)) text.AppendLine().AppendLine($"Follow-up: {followUp.Trim()}");
-        var label = string.IsNullOrWhiteSpace(issue) ? work.Trim().Split('\n')[0] : issue;
+        var label = string.IsNullOrWhiteSpace(issue) ? work.Trim().Split('\n')[0].TrimEnd('\r') : issue;
         if (string.IsNullOrWhiteSpace(label)) label = "Follow-up";
         var file = Path.Combine(Folder(customer), "Notes", EntryName(now, Guid.NewGuid(), label, ".txt"));
         WriteText(file, text.ToString());
