@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         e.CancelCommand();
         try
         {
-            viewModel.SetFollowUpScreenshot(EvidenceScreenshot.FromImage(image));
+            viewModel.SetFollowUpScreenshot(EvidenceScreenshot.FromBitmap(image));
         }
         catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException or IOException)
         {
