@@ -1,6 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
-using NetFwTypeLib;
 
 namespace TechKit.App.ScanSetup;
 

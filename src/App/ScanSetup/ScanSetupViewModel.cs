@@ -311,7 +311,7 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
 
         await RunBusyAsync("Checking PC and network...", async () =>
         {
-            var preflight = await service.GetPreflightAsync(PrinterIp, AccountName.Trim(), FolderPath.Trim(), ShareName.Trim());
+            var preflight = await service.GetPreflightAsync(PrinterIp.Trim(), AccountName.Trim(), FolderPath.Trim(), ShareName.Trim());
             lastPreflight = preflight;
             ApplyPreflight(preflight);
             Steps[0].Update(ScanSetupStatus.Ok, "PC and network details collected.");
@@ -675,6 +675,8 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
         }
 
         ApplyInspectState(preflight.InspectState);
+        // The save-to path names this PC's address, which the preflight has just refreshed.
+        RefreshCopyValues();
         Status = "PC and network check complete.";
     }
 
@@ -831,9 +833,13 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
         Steps[5].Update(ScanSetupStatus.Info, "Printer Web Config values are ready to copy. Enter the password manually on the printer.");
     }
 
+    /// <summary>
+    /// The share lives on this PC, so the host is this PC's IPv4 address from the last check (the
+    /// address the technician reserves in the router).
+    /// </summary>
     private string BuildUncPath()
     {
-        var ip = string.IsNullOrWhiteSpace(PrinterIp) ? "IP-address" : PrinterIp.Trim();
+        var ip = string.IsNullOrWhiteSpace(lastPreflight?.IPv4Address) ? "IP-address" : lastPreflight.IPv4Address.Trim();
         var share = string.IsNullOrWhiteSpace(ShareName) ? "ShareName" : ShareName.Trim();
         return @"\\" + ip + @"\" + share;
     }
