@@ -178,7 +178,7 @@ function Invoke-Firewall {
             ForEach-Object { Set-NetConnectionProfile -InterfaceIndex $_.InterfaceIndex -NetworkCategory Private }
     }
     # Only rules scoped to Private without Public, so SMB is never opened on a Public network.
-    $rules = @(Get-NetFirewallRule -Group $FilePrinterSharingGroup | Where-Object {
+    $rules = @(Get-NetFirewallRule -Group $FilePrinterSharingGroup -ErrorAction SilentlyContinue | Where-Object {
         $scope = "$($_.Profile)"; $scope -match 'Private' -and $scope -notmatch 'Public' })
     if ($rules.Count -eq 0) { throw 'No File and Printer Sharing firewall rule for the Private profile was found.' }
     $rules | Enable-NetFirewallRule
