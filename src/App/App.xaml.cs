@@ -7,12 +7,16 @@ using System.Windows.Threading;
 using TechKit.App.Launcher;
 using TechKit.App.Prerequisites;
 using TechKit.App.Responsiveness;
+using TechKit.Licensing;
 
 namespace TechKit.App;
 
 public partial class App : System.Windows.Application
 {
     private const string PortableAppUserModelId = "SolvaLix.TechKit.Portable";
+
+    /// <summary>The licence that passed the start gate; the main window hands it to ShellViewModel.Licensing.</summary>
+    internal ITechnicianLicense? Licence { get; private set; }
 
     /// <summary>
     /// Takes effect only if called before any window is shown. The returned HRESULT is ignored, so
@@ -93,6 +97,25 @@ public partial class App : System.Windows.Application
         DispatcherUnhandledException += (_, args) => LogCrash("DispatcherUnhandledException", args.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, args) => LogCrash("UnhandledException", args.ExceptionObject as Exception);
         TaskScheduler.UnobservedTaskException += (_, args) => LogCrash("UnobservedTaskException", args.Exception);
+
+        // The licence gate. A copy that cannot run gets the licence dialog, with no owner, before
+        // any main window, and ends if it still cannot run when the dialog closes.
+        var licence = KeygenTechnicianLicense.Create(installation);
+        if (licence.HeartbeatDue)
+            Task.Run(licence.CheckIn).GetAwaiter().GetResult();
+        if (!licence.CanRun)
+        {
+            // The dialog is the only window yet; closing it must not end the program by itself.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            new LicenseDialog(null, licence).ShowDialog();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
+            if (!licence.CanRun)
+            {
+                Shutdown(1);
+                return;
+            }
+        }
+        Licence = licence;
 
         // Set here rather than in XAML so the helper modes above never open the main window.
         StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);

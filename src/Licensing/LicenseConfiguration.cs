@@ -6,6 +6,9 @@ using System.Text.Json.Serialization;
 namespace TechKit.Licensing;
 
 internal sealed record LicenseConfiguration(Uri ServiceUrl, Uri CheckoutUrl, string PublicKey) {
+    /// <summary>The service URL with one trailing slash; routes such as "trial" are appended.</summary>
+    public string ApiBaseUrl => ServiceUrl.AbsoluteUri.TrimEnd('/') + "/";
+
     public static LicenseConfiguration? Load() {
         using Stream? stream = typeof(LicenseConfiguration).Assembly.GetManifestResourceStream(
             "TechKit.Licensing.Configuration.json");

@@ -26,10 +26,16 @@ internal sealed record ActivationRequest(string LicenseKey, string InstallationI
 
 internal sealed record HeartbeatRequest(string RefreshToken);
 
-internal sealed record LicenseReply(SignedLicense? License, string? Error);
+internal sealed record LicenseReply(string? Outcome, SignedLicense? License, string? Message);
 
-internal sealed record StoredLicense(SignedLicense Signed, LicenseGrant Grant, bool Rejected)
+internal sealed record StoredLicense(SignedLicense Signed, LicenseGrant Grant, bool Rejected = false)
 {
+    /// <summary>Set while a request runs. Not stored.</summary>
+    public bool Checking { get; init; }
+
+    /// <summary>The grant a heartbeat replaced. Not stored.</summary>
+    public SignedLicense? Previous { get; init; }
+
     /// <summary>
     /// Lets the clock run up to 5 minutes behind IssuedAt. At ExpiresAt the licence already counts
     /// as expired.
