@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        viewModel = new ShellViewModel { Licensing = App.License };
+        viewModel = new ShellViewModel { Licensing = ((App)Application.Current).Licence };
         DataContext = viewModel;
         viewModel.RefreshLicenseDisplay();
         RestorePlacement();
