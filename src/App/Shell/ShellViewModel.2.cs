@@ -945,6 +945,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(IsEvidencePage));
             OnPropertyChanged(nameof(IsScanSetupPage));
             OnPropertyChanged(nameof(IsCommonRepairsPage));
+            OnPropertyChanged(nameof(FooterSafetyMessage));
             OnPropertyChanged(nameof(IsChecksPage));
             OnPropertyChanged(nameof(IsResponsePage));
             OnPropertyChanged(nameof(IsImportExportPage));
@@ -1091,7 +1092,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         // The Windows accent swatch is always refreshed. The full theme is only reapplied when it
         // follows the system mode or the Windows accent, because other choices do not depend on
         // Windows settings.
-        if (SelectedThemeMode == ThemeMode.System || SelectedAccentTheme == AccentTheme.WindowsAccent)
+        if (SelectedThemeMode == ThemeMode.FollowWindows || SelectedAccentTheme == AccentTheme.WindowsAccent)
         {
             ApplySelectedTheme();
         }

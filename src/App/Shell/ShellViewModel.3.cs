@@ -9,7 +9,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using TechKit.App.EvidenceReview;
 using TechKit.App.Launcher;
-using TechKit.App.Navigation;
 using Clipboard = System.Windows.Clipboard;
 
 namespace TechKit.App.Shell;
@@ -418,7 +417,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
                 jobFolder,
                 LastEvidenceReportPath,
                 LastEvidenceZipPath,
-                analysisMode: mode,
+                mode: mode,
                 includeRawEvidence: includeRawEvidence,
                 technicianNotes: EvidenceAnalysisTechnicianNotes);
             // A newer collection bumps evidenceCollectionVersion while this request is in flight.

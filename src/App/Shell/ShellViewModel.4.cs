@@ -10,11 +10,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using TechKit.App.CustomerNotes;
 using TechKit.App.CommonRepairs;
-using TechKit.App.Facts;
 using TechKit.App.Launcher;
-using TechKit.App.ResponseShortcuts;
 using TechKit.App.Responsiveness;
 using TechKit.App.ScanSetup;
 

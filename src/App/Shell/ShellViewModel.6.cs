@@ -639,7 +639,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
         return dropMode switch
         {
-            LauncherDropMode.Inside => target.Kind == LauncherItemKind.Group && !ReferenceEquals(sourceParent, target.Children),
+            LauncherDropMode.Into => target.Kind == LauncherItemKind.Group && !ReferenceEquals(sourceParent, target.Children),
             LauncherDropMode.Before or LauncherDropMode.After => FindParentChildren(ToolkitItems, target) is not null,
             _ => false
         };
@@ -672,7 +672,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             insertIndex = ToolkitItems.Count;
             targetLabel = "USB toolkit";
         }
-        else if (target is not null && dropMode == LauncherDropMode.Inside)
+        else if (target is not null && dropMode == LauncherDropMode.Into)
         {
             destination = target.Children;
             insertIndex = target.Children.Count;

@@ -11,25 +11,13 @@ using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32;
 using System.Management;
-using TechKit.App.Catalog;
-using TechKit.App.Checkboxes;
 using TechKit.App.Customers;
-using TechKit.App.Execution;
-using TechKit.App.RemoteTools;
-using AppToolkit = TechKit.App.Toolkit.Toolkit;
-using CatalogDefinition = TechKit.App.Catalog.Catalog;
 using Path = System.IO.Path;
 
 namespace TechKit.App.Shell;
 
 public sealed partial class ShellViewModel : INotifyPropertyChanged
 {
-    private sealed partial record PathNormalizationChange(
-        string ItemTitle,
-        string FieldName,
-        string OldValue,
-        string NewValue);
-
     /// <summary>
     /// Element type of ToolkitSyncComparison's menu-only lists, so each entry is one menu item
     /// found in only one of the two copies.

@@ -480,11 +480,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             }
         });
         RunToolCommand = new RelayCommand(
-            parameter => RunTool(parameter as LauncherTool, runAsAdministrator: false),
+            parameter => RunTool(parameter as LauncherTool, forceAdmin: false),
             parameter => parameter is LauncherTool tool && tool.IsLaunchable);
         // Response shortcuts can be run normally but never elevated.
         RunToolAsAdministratorCommand = new RelayCommand(
-            parameter => RunTool(parameter as LauncherTool, runAsAdministrator: true),
+            parameter => RunTool(parameter as LauncherTool, forceAdmin: true),
             parameter => parameter is LauncherTool tool && tool.IsLaunchable && !tool.IsResponseShortcut);
         // This is enabled only when the item has a non-blank path.
         OpenContainingFolderCommand = new RelayCommand(
