@@ -28,11 +28,6 @@ public class EvidenceScriptsTests
         }
         """;
 
-    private static string Pwsh { get; } = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
-        .Append(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "tools"))
-        .Select(folder => Path.Combine(folder, OperatingSystem.IsWindows() ? "pwsh.exe" : "pwsh"))
-        .FirstOrDefault(File.Exists) ?? "pwsh";
-
     [Fact]
     public void EveryScriptTheCollectionNamesIsStagedFromAnEmbeddedResource()
     {
@@ -71,7 +66,7 @@ public class EvidenceScriptsTests
                 File.WriteAllBytes(Path.Combine(folder, name), copy.ToArray());
             }
 
-            var start = new ProcessStartInfo(Pwsh)
+            var start = new ProcessStartInfo(PowerShell.Path)
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
