@@ -31,7 +31,13 @@ internal sealed class LauncherConfigService(ToolkitRootService root)
 
     public void SaveTools(IEnumerable<LauncherTool> tools) => knownHash = Write(ConfigPath, tools);
 
-    public void SaveToolsTo(string path, IEnumerable<LauncherTool> tools) => Write(path, tools);
+    /// <summary>Writing over the menu file itself (an export to its own place) counts as a save.</summary>
+    public void SaveToolsTo(string path, IEnumerable<LauncherTool> tools)
+    {
+        var hash = Write(path, tools);
+        if (string.Equals(Path.GetFullPath(path), Path.GetFullPath(ConfigPath), StringComparison.OrdinalIgnoreCase))
+            knownHash = hash;
+    }
 
     /// <summary>
     /// Saves the menu with its groups' current expansion unless the file on disk is no longer the

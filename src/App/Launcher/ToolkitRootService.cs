@@ -48,7 +48,7 @@ internal sealed class ToolkitRootService
                     if (entry?.GetValue("DisplayName") is string displayName &&
                         displayName.Equals("TechKit", StringComparison.OrdinalIgnoreCase) &&
                         entry.GetValue("InstallLocation") is string location && !string.IsNullOrWhiteSpace(location))
-                        return location.Trim().Trim('"');
+                        return Path.TrimEndingDirectorySeparator(location.Trim().Trim('"'));
                 }
             }
             return null;

@@ -168,6 +168,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     {
         (RefreshTechKitRootsCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (UpdateTechKitDestinationCommand as RelayCommand)?.RaiseCanExecuteChanged();
+        (CopyToolsFromOtherCommand as RelayCommand)?.RaiseCanExecuteChanged();
     }
 
     private void RefreshTechKitRoots()

@@ -114,14 +114,23 @@ public partial class MainWindow : Window
     /// </summary>
     private void LeaveCustomerNotes_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (!viewModel.IsCustomerNotesPage || e.OriginalSource is not DependencyObject source || CustomerNotes.IsAncestorOf(source))
+        var source = e.OriginalSource as DependencyObject;
+        // Text (a Run) is not in the visual tree; its TextBlock is.
+        while (source is FrameworkContentElement content)
+            source = content.Parent;
+        if (!viewModel.IsCustomerNotesPage || source is null || CustomerNotes.IsAncestorOf(source))
             return;
         for (var current = source; current is not null; current = VisualTreeHelper.GetParent(current) ?? LogicalTreeHelper.GetParent(current))
         {
-            if (current is Button { Command: not null })
+            if (current is Button { Command: { } command } button)
             {
-                if (!CustomerNotes.CanDiscard())
-                    e.Handled = true;
+                // The question's dialog takes the button's mouse-up, so the button never clicks;
+                // after a yes its command is run here.
+                if (!CustomerNotes.HasDraft)
+                    return;
+                e.Handled = true;
+                if (CustomerNotes.CanDiscard() && command.CanExecute(button.CommandParameter))
+                    command.Execute(button.CommandParameter);
                 return;
             }
         }
