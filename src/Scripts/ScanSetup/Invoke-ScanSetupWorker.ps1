@@ -177,11 +177,13 @@ function Invoke-Firewall {
         Get-NetConnectionProfile | Where-Object { $_.NetworkCategory -eq 'Public' } |
             ForEach-Object { Set-NetConnectionProfile -InterfaceIndex $_.InterfaceIndex -NetworkCategory Private }
     }
-    # Only rules scoped to Private without Public, so SMB is never opened on a Public network.
-    $rules = @(Get-NetFirewallRule -Group $FilePrinterSharingGroup -ErrorAction SilentlyContinue | Where-Object {
-        $scope = "$($_.Profile)"; $scope -match 'Private' -and $scope -notmatch 'Public' })
+    # The firewall enables the group for the Private profile only (2 = NET_FW_PROFILE2_PRIVATE),
+    # splitting rules that Windows ships for Private and Public together, so SMB stays closed on
+    # a Public network.
+    (New-Object -ComObject HNetCfg.FwPolicy2).EnableRuleGroup(2, $FilePrinterSharingGroup, $true)
+    $rules = @(Get-NetFirewallRule -Group $FilePrinterSharingGroup -ErrorAction SilentlyContinue |
+        Where-Object { $_.Enabled -eq 'True' -and "$($_.Profile)" -match 'Private' })
     if ($rules.Count -eq 0) { throw 'No File and Printer Sharing firewall rule for the Private profile was found.' }
-    $rules | Enable-NetFirewallRule
     $null
 }
 
