@@ -19,10 +19,9 @@ internal sealed record IconLocation(string Path, int Index)
         var text = value.Trim();
         var index = 0;
         var comma = text.LastIndexOf(',');
+        // A failed TryParse leaves index 0.
         if (comma >= 0 && int.TryParse(text[(comma + 1)..].Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out index))
             text = text[..comma];
-        else
-            index = 0;
         var path = text.Trim().Trim('"').Trim();
         return path.Length == 0 ? null : new IconLocation(path, index);
     }

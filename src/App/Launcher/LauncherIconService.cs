@@ -21,7 +21,7 @@ internal sealed class LauncherIconService(ToolLaunchService launchService, Toolk
     private const uint ShgfiLargeIcon = 0x0;
     private static readonly string[] PictureExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".gif", ".ico"];
 
-    private string[] CacheDirectories =>
+    private readonly string[] cacheDirectories =
     [
         Path.Combine(root.ApplicationRoot, "Assets", "IconCache"),
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TechKit", "IconCache")
@@ -80,7 +80,7 @@ internal sealed class LauncherIconService(ToolLaunchService launchService, Toolk
         var info = new FileInfo(file);
         var key = $"{info.FullName.ToUpperInvariant()}|{index}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
         var name = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key))) + ".png";
-        foreach (var directory in CacheDirectories)
+        foreach (var directory in cacheDirectories)
         {
             var cached = Path.Combine(directory, name);
             if (File.Exists(cached))
@@ -92,7 +92,7 @@ internal sealed class LauncherIconService(ToolLaunchService launchService, Toolk
             return null;
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(image));
-        foreach (var directory in CacheDirectories)
+        foreach (var directory in cacheDirectories)
         {
             try
             {

@@ -22,7 +22,6 @@ internal sealed class ToolLaunchService(ToolkitRootService root)
         if (string.IsNullOrWhiteSpace(tool.Path))
             return Start(tool, new ProcessStartInfo { FileName = tool.Website.Trim(), UseShellExecute = true }, null, $"Opened {tool.Title}.");
 
-        var elevated = forceAdmin || tool.RunAsAdministrator;
         var resolved = ResolvePortablePath(tool.Path);
         var (fileName, arguments) = GetCommand(resolved, tool.Arguments);
         var start = new ProcessStartInfo
@@ -35,9 +34,10 @@ internal sealed class ToolLaunchService(ToolkitRootService root)
 
         // Folders and links open in Explorer or their handler; elevation applies to programs only.
         var isFolder = tool.Kind == LauncherItemKind.Folder || Directory.Exists(resolved);
-        if (elevated && !isFolder && !IsLink(resolved))
+        var runsElevated = (forceAdmin || tool.RunAsAdministrator) && !isFolder && !IsLink(resolved);
+        if (runsElevated)
             start.Verb = "runas";
-        var started = isFolder ? $"Opened {tool.Title}." : elevated && start.Verb == "runas" ? $"Started {tool.Title} as administrator." : $"Started {tool.Title}.";
+        var started = isFolder ? $"Opened {tool.Title}." : runsElevated ? $"Started {tool.Title} as administrator." : $"Started {tool.Title}.";
 
         var match = EmbeddedEvidenceScripts.MatchLauncherCommand(fileName, arguments, root);
         if (!match.Success)
@@ -159,20 +159,15 @@ internal sealed class ToolLaunchService(ToolkitRootService root)
         try
         {
             var process = Process.Start(start);
-            if (staged is not null)
+            if (staged is not null && process is not null)
             {
-                if (process is null)
-                {
-                    staged.Dispose();
-                }
-                else
-                {
-                    process.EnableRaisingEvents = true;
-                    process.Exited += (_, _) => { staged.Dispose(); process.Dispose(); };
-                }
+                // Subscribed before events are enabled, so a quick exit still deletes the folder.
+                process.Exited += (_, _) => { staged.Dispose(); process.Dispose(); };
+                process.EnableRaisingEvents = true;
             }
             else
             {
+                staged?.Dispose();
                 process?.Dispose();
             }
             return LaunchResult.Ok(started);

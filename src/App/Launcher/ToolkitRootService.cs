@@ -9,6 +9,7 @@ namespace TechKit.App.Launcher;
 internal sealed class ToolkitRootService
 {
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private readonly Lazy<bool> isLocalInstall;
 
     /// <summary>The running copy.</summary>
     public ToolkitRootService()
@@ -19,11 +20,9 @@ internal sealed class ToolkitRootService
     /// <summary>The copy whose TechKit.exe sits in the given folder.</summary>
     public ToolkitRootService(string root)
     {
-        ApplicationRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        if (ApplicationRoot.EndsWith(':'))
-            ApplicationRoot += Path.DirectorySeparatorChar;
-        var registered = RegisteredInstallRoot;
-        IsLocalInstall = registered is not null && IsUnderRoot(ApplicationRoot, registered) && IsUnderRoot(registered, ApplicationRoot);
+        ApplicationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        isLocalInstall = new(() => RegisteredInstallRoot is { } registered &&
+            IsUnderRoot(ApplicationRoot, registered) && IsUnderRoot(registered, ApplicationRoot));
     }
 
     /// <summary>
@@ -55,7 +54,11 @@ internal sealed class ToolkitRootService
         }
     }
 
-    public bool IsLocalInstall { get; }
+    /// <summary>
+    /// Whether this copy is the registered install. The registry is read on first use, so a copy
+    /// made only for its paths never reads it.
+    /// </summary>
+    public bool IsLocalInstall => isLocalInstall.Value;
 
     public string ApplicationRoot { get; }
 

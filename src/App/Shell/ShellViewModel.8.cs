@@ -63,11 +63,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         }
 
         var preview = BuildToolkitSyncPreview(comparison);
+        var pathCount = comparison.ReferencedPortablePaths.Count;
+        var paths = $"{pathCount} portable path{(pathCount == 1 ? "" : "s")}";
         TechKitMessageDialog.Show(DialogOwner.Current, "Sync preview",
             "This TechKit compared with " + otherRoot,
             preview.Length > 0
-                ? preview + $"{comparison.ReferencedPortablePaths.Count} portable path{(comparison.ReferencedPortablePaths.Count == 1 ? "" : "s")} checked. Preview only; nothing was copied."
-                : $"Both copies have every file this menu uses ({comparison.ReferencedPortablePaths.Count} portable path{(comparison.ReferencedPortablePaths.Count == 1 ? "" : "s")}), and the menus match.");
+                ? preview + paths + " checked. Preview only; nothing was copied."
+                : $"Both copies have every file this menu uses ({paths}), and the menus match.");
         Status = $"Sync preview: {comparison.CopyToOther.Count + comparison.OwnedFolderCopyToOther.Count} to copy to {otherRoot}, " +
             $"{comparison.CopyFromOther.Count} to copy from it, {comparison.MissingBoth.Count} missing in both.";
     }
@@ -210,9 +212,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var copyFromOther = referenced.Where(path => !ToolkitPathExists(currentRoot, path) && ToolkitPathExists(otherRoot, path)).ToList();
-        var copyToOther = referenced.Where(path => ToolkitPathExists(currentRoot, path) && !ToolkitPathExists(otherRoot, path)).ToList();
-        var missingBoth = referenced.Where(path => !ToolkitPathExists(currentRoot, path) && !ToolkitPathExists(otherRoot, path)).ToList();
+        // Each path is looked up once on each copy.
+        var found = referenced
+            .Select(path => (Path: path, Here: ToolkitPathExists(currentRoot, path), There: ToolkitPathExists(otherRoot, path)))
+            .ToList();
+        var copyFromOther = found.Where(item => !item.Here && item.There).Select(item => item.Path).ToList();
+        var copyToOther = found.Where(item => item.Here && !item.There).Select(item => item.Path).ToList();
+        var missingBoth = found.Where(item => !item.Here && !item.There).Select(item => item.Path).ToList();
         var ownedFolderCopyToOther = GetOwnedFolderFiles(currentRoot, referenced)
             .Where(path => !IsVolatileToolFile(path) &&
                            !File.Exists(Path.Combine(otherRoot, path)) &&

@@ -25,8 +25,8 @@ public partial class TechKitMessageDialog : Window
             MessageBoxButton.YesNoCancel => [MessageBoxResult.Yes, MessageBoxResult.No, MessageBoxResult.Cancel],
             _ => [MessageBoxResult.OK]
         };
-        result = choices.Contains(MessageBoxResult.Cancel) ? MessageBoxResult.Cancel
-            : choices.Contains(MessageBoxResult.No) ? MessageBoxResult.No : MessageBoxResult.OK;
+        // Each list ends with Cancel, else No, else OK: the answer when the window is closed.
+        result = choices[^1];
         foreach (var choice in choices)
         {
             var button = new Button

@@ -5,9 +5,8 @@ namespace TechKit.App.Shell;
 /// </summary>
 public sealed record TechKitRootOption(string RootPath, string Role, DriveType DriveType, string VolumeLabel, bool IsCurrent, bool HasToolkitFiles)
 {
-    public string DisplayName => string.IsNullOrWhiteSpace(VolumeLabel)
+    /// <summary>The text the Sync page's root lists show.</summary>
+    public override string ToString() => string.IsNullOrWhiteSpace(VolumeLabel)
         ? $"{RootPath} ({Role})"
         : $"{RootPath} ({Role}, {VolumeLabel})";
-
-    public override string ToString() => DisplayName;
 }
