@@ -62,13 +62,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The licence dialog for the running licence; the window's licence state is refreshed when it
-    /// closes.
+    /// closes, and a licence that can no longer run ends TechKit, as the start-up gate does.
     /// </summary>
     internal Task OpenLicenseSettings()
     {
         if (viewModel.Licensing is { } license)
             new LicenseDialog(this, license).ShowDialog();
         viewModel.RefreshLicenseDisplay();
+        if (viewModel.Licensing is { CanRun: false })
+            Application.Current.Shutdown(1);
         return Task.CompletedTask;
     }
 
@@ -77,11 +79,17 @@ public partial class MainWindow : Window
         ContentRendered -= OnFirstRender;
         viewModel.CompleteDeferredStartup();
         // A reminder is taken once, and only from a licence that can run (the start-up gate has
-        // already handled one that cannot).
+        // already handled one that cannot). One that cannot run when the reminder closes ends
+        // TechKit, as the gate does.
         if (viewModel.Licensing is { CanRun: true } license && license.TakeReminder() is { } reminder)
         {
             new LicenseDialog(this, license, reminder).ShowDialog();
             viewModel.RefreshLicenseDisplay();
+            if (!license.CanRun)
+            {
+                Application.Current.Shutdown(1);
+                return;
+            }
         }
         await viewModel.Updates.CheckAsync();
     }

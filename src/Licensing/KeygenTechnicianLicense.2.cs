@@ -28,6 +28,9 @@ internal sealed partial class KeygenTechnicianLicense
                 isProtected = proof?.ProtectedCertificate is not null;
                 certificate = isProtected ? unprotect ? Unprotect(proof!.ProtectedCertificate) : null : proof?.Entitlement;
                 key = unprotect && proof?.ProtectedKey is { } protectedKey ? Unprotect(protectedKey) : proof?.UsbRefreshToken;
+                // Restores the USB fallback identity that Request stored, before the certificate
+                // bound to it is verified.
+                fallbackIdentity ??= proof?.FallbackIdentity;
             }
             var grant = certificate is null ? null : Inspect(certificate).Grant;
             return new(grant, key, certificate, isProtected);

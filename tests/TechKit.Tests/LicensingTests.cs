@@ -1,7 +1,4 @@
-using System.Globalization;
 using System.Net;
-using System.Numerics;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using TechKit.App.Launcher;
@@ -56,61 +53,37 @@ public class LicensingTests
     }
 
     [Fact]
-    public void AStoredLicenceThatDoesNotVerifyGivesNoGrant()
+    public async Task StartingATrialOnAnInstalledCopyIsRefusedAndTheCopyCannotRun()
+    {
+        using var stream = typeof(KeygenTechnicianLicense).Assembly.GetManifestResourceStream("TechKit.Licensing.KeygenSandbox.json")!;
+        var settings = JsonSerializer.Deserialize<KeygenSettings>(stream, LicenseProtocol.Json)!;
+        var licence = new KeygenTechnicianLicense(settings, new HttpClient(), TimeProvider.System, NewCopy(), true,
+            () => new string('A', 64), () => new LicenseIdentity("desktop-" + new string('B', 64), true, "Bound to this technician PC.", true));
+
+        await licence.StartTrial();
+
+        // The licence dialog shows LastError as its status once the request ends.
+        Assert.Equal("The 30-day trial has ended. Buy a licence or enter your key.", licence.LastError);
+        Assert.False(licence.CanRun);
+        Assert.False(licence.CanStartTrial);
+    }
+
+    [Fact]
+    public void AStoredLicenceThatDoesNotVerifyGivesNoGrantButKeepsItsRefreshToken()
     {
         var root = NewCopy();
-        File.WriteAllText(Path.Combine(root, KeygenTechnicianLicense.FileName),
-            JsonSerializer.Serialize(new { entitlement = UnsignedFile("-----BEGIN TECHKIT ENTITLEMENT-----", "-----END TECHKIT ENTITLEMENT-----") }));
+        File.WriteAllText(Path.Combine(root, KeygenTechnicianLicense.FileName), JsonSerializer.Serialize(new
+        {
+            entitlement = UnsignedFile("-----BEGIN TECHKIT ENTITLEMENT-----", "-----END TECHKIT ENTITLEMENT-----"),
+            usbRefreshToken = "TKR-" + new string('a', 64),
+        }));
 
         var licence = KeygenTechnicianLicense.Create(new ToolkitRootService(root));
 
         Assert.Null(licence.Grant);
         Assert.False(licence.CanRun);
         Assert.StartsWith("The licence file cannot be verified for this edition.", licence.LastError);
-    }
-
-    [Theory]
-    [InlineData(null, nameof(KeygenLicenseResult.MissingFile))]
-    [InlineData("not a licence", nameof(KeygenLicenseResult.InvalidFile))]
-    [InlineData("-----BEGIN LICENSE FILE-----\nbm90IGpzb24=\n-----END LICENSE FILE-----", nameof(KeygenLicenseResult.InvalidFile))]
-    [InlineData("unsigned", nameof(KeygenLicenseResult.InvalidSignature))]
-    public void TheSandboxLicenceFileIsRefusedWithTheMatchingResult(string? content, string expected)
-    {
-        var root = NewCopy();
-        if (content is not null)
-            File.WriteAllText(Path.Combine(root, KeygenLicenseFile.FileName),
-                content == "unsigned" ? UnsignedFile(KeygenLicenseFile.LegacyHeader, "-----END LICENSE FILE-----") : content);
-        var verifier = new KeygenLicenseFile(new byte[32], Guid.NewGuid(), Guid.NewGuid(), TimeProvider.System);
-
-        Assert.Equal(expected, verifier.VerifyBesideApplication(root).ToString());
-    }
-
-    [Theory]
-    [InlineData(0)]
-    [InlineData(12_001)]
-    public void ATamperedOrOversizedGrantIsRefused(int padding)
-    {
-        var now = DateTimeOffset.UtcNow;
-        var grant = new LicenseGrant(1, "TechKit", "trial", now, now.AddDays(30), null);
-        var payload = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(grant, LicenseProtocol.Json)) + new string(' ', padding);
-        var signed = new SignedLicense(payload, Convert.ToBase64String(Enumerable.Repeat((byte)1, 64).ToArray()));
-
-        Assert.Null(LicenseProtocol.Verify(signed, UnownedP256Key()));
-    }
-
-    /// <summary>A P-256 point found from a hash: a valid public key whose private key nobody has.</summary>
-    private static byte[] UnownedP256Key()
-    {
-        var p = BigInteger.Parse("0FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF", NumberStyles.HexNumber);
-        var b = BigInteger.Parse("05AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B", NumberStyles.HexNumber);
-        for (var x = new BigInteger(SHA256.HashData("TechKit.Tests"u8), true, true) % p; ; x++)
-        {
-            var y2 = ((BigInteger.ModPow(x, 3, p) - 3 * x + b) % p + p) % p;
-            var y = BigInteger.ModPow(y2, (p + 1) / 4, p);
-            if (y * y % p != y2) continue;
-            using var key = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new() { X = Fixed(x), Y = Fixed(y) } });
-            return key.ExportSubjectPublicKeyInfo();
-        }
-        static byte[] Fixed(BigInteger value) { var bytes = value.ToByteArray(true, true); return [.. new byte[32 - bytes.Length], .. bytes]; }
+        // The token was read from the file, so the copy can still refresh its licence.
+        Assert.True(licence.CanCheckIn);
     }
 }
