@@ -32,7 +32,10 @@ public static class LicenseServer
                 HttpListenerContext context;
                 try { context = await listener.GetContextAsync(); }
                 catch (Exception) when (!listener.IsListening) { return; }
-                Answer(context);
+                // HttpListener answers a POST without a body (411) itself and still hands it on,
+                // with its response already closed; the loop goes on to the next request.
+                try { Answer(context); }
+                catch (ObjectDisposedException) { }
             }
         });
         return listener;
