@@ -100,7 +100,10 @@ public partial class RuntimeSetupWindow : Window
     private void Exit_Click(object sender, RoutedEventArgs e)
     {
         // Setting DialogResult closes the dialog. While installing, this button is disabled and
-        // the Closing handler cancels.
+        // the Closing handler cancels. After a setup that needs a restart ("Restart TechKit") the
+        // running executable is started again before this one ends.
+        if (restartRequired)
+            System.Diagnostics.Process.Start(Environment.ProcessPath!);
         DialogResult = false;
     }
 }

@@ -1,7 +1,8 @@
 <#
 .SYNOPSIS
-Installs the Microsoft Visual C++ 2015-2022 runtime (x64) quietly from CachedInstaller, downloading
-Microsoft's vc_redist.x64.exe to that path first when it is absent.
+Installs the Microsoft Visual C++ 2015-2022 runtime (x64) from CachedInstaller, with Microsoft's
+progress window, downloading Microsoft's vc_redist.x64.exe to that path first when it is absent (to
+TEMP when that path cannot be written).
 #>
 [CmdletBinding()]
 param([Parameter(Mandatory = $true)][string]$CachedInstaller)
@@ -12,7 +13,12 @@ $downloadUrl = 'https://aka.ms/vs/17/release/vc_redist.x64.exe'
 if (-not (Test-Path -LiteralPath $CachedInstaller -PathType Leaf)) {
     Write-Output 'STATUS: Downloading Microsoft Visual C++ Runtime setup'
     $folder = Split-Path -Parent $CachedInstaller
-    if ($folder -and -not (Test-Path -LiteralPath $folder)) { New-Item -ItemType Directory -Path $folder -Force | Out-Null }
+    # An unelevated installed copy cannot write under Program Files; TEMP takes the download then.
+    try {
+        if ($folder -and -not (Test-Path -LiteralPath $folder)) { New-Item -ItemType Directory -Path $folder -Force | Out-Null }
+        [IO.File]::Create("$CachedInstaller.download").Dispose()
+    }
+    catch { $CachedInstaller = Join-Path $env:TEMP 'vc_redist.x64.exe' }
     [Net.ServicePointManager]::SecurityProtocol = [Net.ServicePointManager]::SecurityProtocol -bor [Net.SecurityProtocolType]::Tls12
     $partial = "$CachedInstaller.download"
     try {
@@ -27,7 +33,7 @@ if (-not (Test-Path -LiteralPath $CachedInstaller -PathType Leaf)) {
 }
 
 Write-Output 'STATUS: Running Microsoft setup'
-$setup = Start-Process -FilePath $CachedInstaller -ArgumentList '/install', '/quiet', '/norestart' -Wait -PassThru
+$setup = Start-Process -FilePath $CachedInstaller -ArgumentList '/install', '/passive', '/norestart' -Wait -PassThru
 switch ($setup.ExitCode) {
     0 { Write-Output 'STATUS: Microsoft Visual C++ Runtime installed' }
     1638 { Write-Output 'STATUS: A newer or equal Microsoft Visual C++ Runtime is already installed' }
