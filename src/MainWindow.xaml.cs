@@ -57,7 +57,10 @@ public partial class MainWindow : Window
         Closed += (_, _) => SystemEvents.UserPreferenceChanged -= OnUserPreferenceChanged;
         Closing += OnClosing;
         PreviewMouseLeftButtonDown += LeaveCustomerNotes_PreviewMouseLeftButtonDown;
-        DataObject.AddPastingHandler(FollowUpBox, FollowUpBox_Pasting);
+        // A TextBox cannot paste an image, so its Paste command is taken over while the clipboard
+        // holds one (Ctrl+V, Shift+Insert, the context menu).
+        CommandManager.AddPreviewCanExecuteHandler(FollowUpBox, FollowUpBox_CanPaste);
+        CommandManager.AddPreviewExecutedHandler(FollowUpBox, FollowUpBox_Paste);
     }
 
     /// <summary>
@@ -197,11 +200,17 @@ public partial class MainWindow : Window
         return null;
     }
 
-    private void FollowUpBox_Pasting(object sender, DataObjectPastingEventArgs e)
+    private void FollowUpBox_CanPaste(object sender, CanExecuteRoutedEventArgs e)
     {
-        if (!e.DataObject.GetDataPresent(DataFormats.Bitmap) || Clipboard.GetImage() is not { } image)
+        if (e.Command == ApplicationCommands.Paste && Clipboard.ContainsImage())
+            e.CanExecute = e.Handled = true;
+    }
+
+    private void FollowUpBox_Paste(object sender, ExecutedRoutedEventArgs e)
+    {
+        if (e.Command != ApplicationCommands.Paste || Clipboard.GetImage() is not { } image)
             return;
-        e.CancelCommand();
+        e.Handled = true;
         try
         {
             viewModel.SetFollowUpScreenshot(EvidenceScreenshot.FromBitmap(image));

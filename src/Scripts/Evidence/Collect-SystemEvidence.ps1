@@ -62,7 +62,7 @@ function Invoke-Native([string]$File, [string[]]$Arguments) {
     $ErrorActionPreference = 'Continue'
     ((& $File @Arguments 2>&1) | ForEach-Object { "$_" }) -join "`r`n"
 }
-function Get-Safe([scriptblock]$Block) { try { & $Block } catch { $null } }
+function Get-Safe([scriptblock]$Block) { try { & $Block } catch { } }
 function Invoke-Collector([string]$Name, [scriptblock]$Body) {
     if ($StopFile -and (Test-Path -LiteralPath $StopFile)) { $script:stopped = $true }
     $entry = [ordered]@{ Name = $Name; Status = 'Not run'; Seconds = 0; Detail = 'Collection was stopped before this collector ran.'; Summary = @() }
@@ -310,7 +310,7 @@ function Get-DumpBugCheck([string]$Path) {
 
 function Collect-BlueScreen([bool]$Offline) {
     Invoke-Collector 'Blue screen' {
-        $dumps = @(Get-ChildItem -LiteralPath (Join-Path $windows 'Minidump') -Filter *.dmp -Force -ErrorAction SilentlyContinue | Sort-Object LastWriteTime -Descending)
+        $dumps = @(Get-ChildItem -LiteralPath (Join-Path $windows 'Minidump') -Filter *.dmp -Force -ErrorAction SilentlyContinue -ErrorVariable unread | Sort-Object LastWriteTime -Descending)
         $target = Join-Path $files 'BlueScreen\Minidump'
         New-Item -ItemType Directory -Force -Path $target | Out-Null
         $rows = @($dumps | ForEach-Object {
@@ -319,6 +319,7 @@ function Collect-BlueScreen([bool]$Offline) {
         Save-Rows 'BlueScreen\minidumps.csv' $rows
         $full = Get-Item -LiteralPath (Join-Path $windows 'MEMORY.DMP') -Force -ErrorAction SilentlyContinue
         $lines = @("$($dumps.Count) minidumps in $windows\Minidump; $(@($rows | Where-Object Copied).Count) from the event window copied.")
+        foreach ($e in $unread | Where-Object { $_.CategoryInfo.Category -ne 'ObjectNotFound' }) { $lines += "Warning: the minidumps could not be read: $($e.Exception.Message)" }
         if ($full) { $lines += "MEMORY.DMP: $([math]::Round($full.Length / 1MB)) MB, written $($full.LastWriteTime) (not copied)." }
         foreach ($r in $rows | Select-Object -First 5) { $lines += "Minidump $($r.File) at $($r.Time): bugcheck $($r.BugCheck)" }
         if (-not $Offline) {
