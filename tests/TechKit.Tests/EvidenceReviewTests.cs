@@ -127,20 +127,31 @@ public class EvidenceReviewTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.FollowUpAsync(credential with { WorkspaceId = "other" }, next, "again"));
     }
 
-    [Fact]
-    public async Task AScreenshotFollowUpIsSentAsAnImagePartToOpenAi()
+    [Theory]
+    [InlineData("OpenAI")]
+    [InlineData("Claude")]
+    public async Task AScreenshotFollowUpIsSentAsAnImagePart(string providerName)
     {
-        var credential = new EvidenceReviewCredential(EvidenceReviewProvider.OpenAI, "sk-test", "");
-        handler.Reply(HttpStatusCode.OK, Reply(EvidenceReviewProvider.OpenAI, CompleteReport()));
-        handler.Reply(HttpStatusCode.OK, Reply(EvidenceReviewProvider.OpenAI, "That is a disk error."));
+        var provider = Enum.Parse<EvidenceReviewProvider>(providerName);
+        var credential = new EvidenceReviewCredential(provider, "sk-test", "");
+        handler.Reply(HttpStatusCode.OK, Reply(provider, CompleteReport()));
+        handler.Reply(HttpStatusCode.OK, Reply(provider, "That is a disk error."));
         var client = new EvidenceAnalysisClient(new HttpClient(handler));
 
         await client.FollowUpAsync(credential, await Review(credential), "", screenshot: new EvidenceScreenshot([1, 2, 3], "image/png"));
 
         using var json = JsonDocument.Parse(handler.Sent[1].Body);
-        var content = json.RootElement.GetProperty("input")[2].GetProperty("content");
-        Assert.Equal("input_image", content.EnumerateArray().Single().GetProperty("type").GetString());
-        Assert.Equal("data:image/png;base64,AQID", content[0].GetProperty("image_url").GetString());
+        var part = json.RootElement.GetProperty(provider == EvidenceReviewProvider.Claude ? "messages" : "input")[2].GetProperty("content").EnumerateArray().Single();
+        if (provider == EvidenceReviewProvider.Claude)
+        {
+            Assert.Equal("image", part.GetProperty("type").GetString());
+            Assert.Equal("""{"type":"base64","media_type":"image/png","data":"AQID"}""", part.GetProperty("source").GetRawText());
+        }
+        else
+        {
+            Assert.Equal("input_image", part.GetProperty("type").GetString());
+            Assert.Equal("data:image/png;base64,AQID", part.GetProperty("image_url").GetString());
+        }
     }
 
     [Fact]
