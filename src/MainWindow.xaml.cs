@@ -24,6 +24,7 @@ public partial class MainWindow : Window
     private readonly ShellViewModel viewModel;
     private readonly NativeTitleBarThemeService titleBarThemeService = new();
     private Point dragStart;
+    private int launcherClickCount;
 
     public MainWindow()
     {
@@ -136,9 +137,12 @@ public partial class MainWindow : Window
         }
     }
 
+    private void LauncherItem_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => launcherClickCount = e.ClickCount;
+
+    // Only a single click's mouse-up acts, so a double-click runs the item once.
     private void LauncherItem_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if (sender is FrameworkElement { DataContext: LauncherTool tool })
+        if (launcherClickCount == 1 && sender is FrameworkElement { DataContext: LauncherTool tool })
             viewModel.SelectToolCommand.Execute(tool);
     }
 
@@ -246,7 +250,7 @@ public partial class MainWindow : Window
             if ((string?)placement.Attribute("State") == nameof(WindowState.Maximized))
                 WindowState = WindowState.Maximized;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Xml.XmlException or FormatException or NullReferenceException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Xml.XmlException or FormatException or ArgumentNullException)
         {
         }
     }
