@@ -52,9 +52,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         }
 
         ToolkitSyncComparison comparison;
+        List<string> toOther;
+        IReadOnlyList<string> fromOther;
         try
         {
             comparison = CompareToolkitWith(otherRoot);
+            toOther = BuildSyncToOtherFiles(otherRoot, comparison);
+            fromOther = BuildMissingToolFilePlan(otherRoot, comparison).FilesToCopy;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -62,7 +66,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             return;
         }
 
-        var preview = BuildToolkitSyncPreview(comparison);
+        var preview = BuildToolkitSyncPreview(comparison, toOther, fromOther);
         var pathCount = comparison.ReferencedPortablePaths.Count;
         var paths = $"{pathCount} portable path{(pathCount == 1 ? "" : "s")}";
         TechKitMessageDialog.Show(DialogOwner.Current, "Sync preview",
@@ -70,8 +74,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             preview.Length > 0
                 ? preview + paths + " checked. Preview only; nothing was copied."
                 : $"Both copies have every file this menu uses ({paths}), and the menus match.");
-        Status = $"Sync preview: {comparison.CopyToOther.Count + comparison.OwnedFolderCopyToOther.Count} to copy to {otherRoot}, " +
-            $"{comparison.CopyFromOther.Count} to copy from it, {comparison.MissingBoth.Count} missing in both.";
+        Status = $"Sync preview: {toOther.Count} to copy to {otherRoot}, " +
+            $"{fromOther.Count} to copy from it, {comparison.MissingBoth.Count} missing in both.";
     }
 
     /// <summary>
@@ -90,15 +94,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         var currentRoot = toolkitRootService.ToolkitRoot;
         ToolkitSyncComparison comparison;
         List<string> files;
+        IReadOnlyList<string> fromOther;
         try
         {
             comparison = CompareToolkitWith(otherRoot);
-            files = ExpandToolkitFiles(currentRoot, comparison.CopyToOther)
-                .Where(path => !IsVolatileToolFile(path))
-                .Concat(comparison.OwnedFolderCopyToOther)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .Where(path => !File.Exists(Path.Combine(otherRoot, path)))
-                .ToList();
+            files = BuildSyncToOtherFiles(otherRoot, comparison);
+            fromOther = BuildMissingToolFilePlan(otherRoot, comparison).FilesToCopy;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -108,7 +109,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
         if (TechKitMessageDialog.Show(DialogOwner.Current, "Sync to the other copy",
             $"Copy this menu and {files.Count} missing file{(files.Count == 1 ? "" : "s")} to {otherRoot}?",
-            BuildToolkitSyncPreview(comparison) +
+            BuildToolkitSyncPreview(comparison, files, fromOther) +
             "The other copy's menu is replaced by this one. Files are only added; nothing on the other copy is overwritten or deleted.",
             MessageBoxButton.YesNo) != MessageBoxResult.Yes)
         {
@@ -255,6 +256,20 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// The files Sync adds to the other copy: those of the paths found only here, less volatile
+    /// ones, plus this copy's tool-folder files, less what already exists there.
+    /// </summary>
+    private List<string> BuildSyncToOtherFiles(string otherRoot, ToolkitSyncComparison comparison)
+    {
+        return ExpandToolkitFiles(toolkitRootService.ToolkitRoot, comparison.CopyToOther)
+            .Where(path => !IsVolatileToolFile(path))
+            .Concat(comparison.OwnedFolderCopyToOther)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Where(path => !File.Exists(Path.Combine(otherRoot, path)))
+            .ToList();
+    }
+
+    /// <summary>
     /// The files to bring over are those of the paths found only on the other copy, plus the
     /// other copy's tool folders for every path this menu uses, less what already exists here.
     /// </summary>
@@ -270,11 +285,10 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         return new MissingToolFilePlan(missing.Where(path => !IsVolatileToolFile(path)).ToList(), missing.Count(IsVolatileToolFile));
     }
 
-    private static string BuildToolkitSyncPreview(ToolkitSyncComparison comparison)
+    private static string BuildToolkitSyncPreview(ToolkitSyncComparison comparison, IReadOnlyList<string> copyToOther, IReadOnlyList<string> copyFromOther)
     {
-        return BuildPreviewSection("Copy to the other copy", comparison.CopyToOther) +
-            BuildGroupedPathPreview("Also copied from their tool folders", comparison.OwnedFolderCopyToOther) +
-            BuildPreviewSection("Missing here, found on the other copy", comparison.CopyFromOther) +
+        return BuildPreviewSection("Copy to the other copy", copyToOther) +
+            BuildPreviewSection("Missing here, found on the other copy", copyFromOther) +
             BuildPreviewSection("Missing on both copies", comparison.MissingBoth) +
             BuildMenuPreviewSection("Menu items only in this copy", comparison.MenuOnlyInCurrent) +
             BuildMenuPreviewSection("Menu items only in the other copy", comparison.MenuOnlyInOther) +
