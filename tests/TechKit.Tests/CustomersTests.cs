@@ -20,6 +20,7 @@ public class CustomersTests : IDisposable
     {
         var files = new CustomerFiles(Kit("A"));
         files.Add("Alice");
+        Assert.Equal(["Alice"], files.Customers());
 
         var path = files.SaveNote("Alice", " Printer ", "", "Cleared rollers\r\nTested", "Call back Friday");
 

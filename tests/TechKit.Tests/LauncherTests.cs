@@ -109,4 +109,23 @@ public sealed class LauncherTests : IDisposable
         Assert.StartsWith("Windows link", launcher.GetPathStatus(settings));
         Assert.False(launcher.Run(missing, forceAdmin: false).Succeeded);
     }
+
+    [Fact]
+    public void AnEvidenceScriptThisCopyLacksIsNotMissingAndRunsTheEmbeddedCopy()
+    {
+        var toolkit = new ToolkitRootService(root);
+        var launcher = new ToolLaunchService(toolkit);
+        var script = new LauncherTool { Title = "Processes", Path = "Scripts/Evidence/List-RunningProcesses.ps1", Arguments = "-Days 7" };
+        var elsewhere = new LauncherTool { Title = "Copied", Path = "Tools/List-RunningProcesses.ps1" };
+        var loose = launcher.ResolvePortablePath(script.Path);
+
+        Assert.False(File.Exists(loose));
+        Assert.False(launcher.IsPathMissing(script));
+        Assert.Equal("Runs TechKit's built-in copy of List-RunningProcesses.ps1.", launcher.GetPathStatus(script));
+        Assert.True(launcher.IsPathMissing(elsewhere));
+        // Run starts the staged copy of the matched name, with the item's own options.
+        var match = EmbeddedEvidenceScripts.MatchLauncherCommand(EmbeddedEvidenceScripts.PowerShellPath,
+            $"-NoProfile -ExecutionPolicy Bypass -File \"{loose}\" -Days 7", toolkit);
+        Assert.Equal(("List-RunningProcesses.ps1", " -Days 7"), (Path.GetFileName(match.Groups["path"].Value), match.Groups["options"].Value));
+    }
 }
