@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using TechKit.App.CommonRepairs;
+using TechKit.App.Launcher;
 using Xunit;
 
 namespace TechKit.Tests;
@@ -37,9 +38,43 @@ public class CommonRepairsTests
     }
 
     [Theory]
-    [InlineData("Invoke-ChkdskScan.ps1", "DriveLetter", "")]
-    [InlineData("Invoke-DiskPartInspect.ps1", "Mode", "DetailVolume")]
-    public async Task AScriptRefusesAMissingTargetThroughTheBootstrap(string script, string parameter, string value)
+    [InlineData("Invoke-ChkdskScan.ps1", "DriveLetter", "", "Invalid drive letter ''.")]
+    [InlineData("Invoke-DiskPartInspect.ps1", "Mode", "DetailVolume", "Mode DetailVolume needs a disk or volume number, not ''.")]
+    public async Task AScriptRefusesAMissingTargetThroughTheBootstrap(string script, string parameter, string value, string refusal)
+    {
+        var (exitCode, text) = await RunThroughBootstrapAsync(script, new() { [parameter] = value });
+
+        Assert.NotEqual(0, exitCode);
+        Assert.Contains(refusal, text);
+    }
+
+    [Fact]
+    public async Task TheCatalogReportListsMenuToolsAndMarksMissingFilesThroughTheBootstrap()
+    {
+        var root = Directory.CreateTempSubdirectory("TechKit-catalog-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Tools"));
+            File.WriteAllText(Path.Combine(root, "Tools", "present.exe"), "");
+            new LauncherConfigService(new ToolkitRootService(root)).SaveTools(
+                [new LauncherTool { Title = "Present tool", Path = "Tools/present.exe" }, new LauncherTool { Title = "Absent tool", Path = "Tools/absent.exe" }]);
+
+            var (exitCode, text) = await RunThroughBootstrapAsync("Invoke-TechKitCatalogReport.ps1",
+                EmbeddedRepairScript.CatalogParameters(root, CommonRepairsViewModel.BuiltInActions));
+
+            Assert.Equal(0, exitCode);
+            var lines = text.Split('\n', StringSplitOptions.TrimEntries);
+            Assert.Contains("Present tool | Tools/present.exe", lines);
+            Assert.Contains("Absent tool | Tools/absent.exe [not found]", lines);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
+    /// <summary>Runs an embedded script as the page does, with PowerShell 7 in place of Windows PowerShell.</summary>
+    private static async Task<(int ExitCode, string Text)> RunThroughBootstrapAsync(string script, Dictionary<string, object?> parameters)
     {
         var startInfo = EmbeddedRepairScript.CreateStartInfo();
         startInfo.FileName = PowerShell.Path;
@@ -48,10 +83,9 @@ public class CommonRepairsTests
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
 
-        await EmbeddedRepairScript.SendAsync(process, EmbeddedRepairScript.Read(script)!, new() { [parameter] = value });
+        await EmbeddedRepairScript.SendAsync(process, EmbeddedRepairScript.Read(script)!, parameters);
         await process.WaitForExitAsync();
 
-        Assert.NotEqual(0, process.ExitCode);
-        Assert.NotEmpty((await output + await error).Trim());
+        return (process.ExitCode, await output + await error);
     }
 }

@@ -20,7 +20,8 @@ namespace TechKit.App.CommonRepairs;
 public sealed class CommonRepairsViewModel : INotifyPropertyChanged
 {
     /// <summary>
-    /// Shown when a Publisher action is requested but Publisher.Application is not registered.
+    /// Shown on the Publisher category, and when a Publisher action is requested, while
+    /// Publisher.Application is not registered.
     /// </summary>
     public const string PublisherUnavailableMessage = "Microsoft Publisher was not detected on this PC. Conversion requires a working, licensed Publisher installation.";
 

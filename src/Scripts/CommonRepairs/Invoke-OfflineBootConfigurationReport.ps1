@@ -57,6 +57,7 @@ Write-Output ''
 Write-Output "BCD store candidates: $($stores.Count)"
 $bcdedit = Join-Path $env:SystemRoot 'System32\bcdedit.exe'
 $pointing = 0
+$ErrorActionPreference = 'Continue'
 foreach ($store in $stores) {
     Write-Output ''
     Write-Output "BCD store $($store.Path) ($($store.Where)):"

@@ -8,9 +8,6 @@ param([string]$WindowsDrive = 'D:', [string]$BootDrive = '', [string]$WindowsFol
 $ErrorActionPreference = 'Stop'
 if ($WindowsDrive -notmatch '^[A-Za-z]:$') { throw "Invalid offline Windows drive '$WindowsDrive'. Expected a letter and colon, e.g. D:." }
 $WindowsDrive = $WindowsDrive.ToUpperInvariant()
-if ([string]::IsNullOrWhiteSpace($BootDrive)) { $BootDrive = $WindowsDrive }
-if ($BootDrive -notmatch '^[A-Za-z]:$') { throw "Invalid boot drive '$BootDrive'. Expected a letter and colon, e.g. D:." }
-$BootDrive = $BootDrive.ToUpperInvariant()
 $WindowsFolder = ([string]$WindowsFolder).Trim().Trim('\')
 if (-not $WindowsFolder) { $WindowsFolder = 'Windows' }
 $windowsPath = "$WindowsDrive\$WindowsFolder"

@@ -41,12 +41,11 @@ foreach ($drive in [IO.DriveInfo]::GetDrives()) {
         Write-Output "  $($drive.Name)Windows.old\Windows is a previous installation kept for rollback."
     }
 }
-if ($found -eq 0) { Write-Output '  none' }
+if ($found -eq 0) { throw 'No Windows installation was found on the ready fixed and removable drives.' }
 Write-Output ''
 if (-not $selectedFound) {
-    throw "The selected offline target $selected is not a Windows installation. Pick one of the folders listed above."
-}
-if ($selected -ieq $running) {
+    Write-Output "The selected offline target $selected is not a Windows installation. Pick one of the folders listed above."
+} elseif ($selected -ieq $running) {
     Write-Output "The selected target $selected is the running technician OS, not an offline installation."
 } else {
     Write-Output "The selected target $selected is an offline installation; it is not the running technician OS."

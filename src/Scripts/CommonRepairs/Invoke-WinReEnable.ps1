@@ -5,10 +5,10 @@ Enables the Windows Recovery Environment for the running Windows installation, t
 [CmdletBinding()]
 param()
 
-& reagentc.exe /enable
+& "$env:SystemRoot\System32\reagentc.exe" /enable
 if ($LASTEXITCODE -ne 0) {
     Write-Output "reagentc /enable failed with exit code $LASTEXITCODE. Check that the recovery image (Winre.wim) is present."
     exit $LASTEXITCODE
 }
 Write-Output 'Changed: Windows Recovery Environment enabled.'
-& reagentc.exe /info
+& "$env:SystemRoot\System32\reagentc.exe" /info

@@ -5,7 +5,7 @@ Shows the Windows Recovery Environment configuration (reagentc /info). Changes n
 [CmdletBinding()]
 param()
 
-& reagentc.exe /info
+& "$env:SystemRoot\System32\reagentc.exe" /info
 if ($LASTEXITCODE -ne 0) {
     Write-Output "reagentc /info failed with exit code $LASTEXITCODE."
     exit $LASTEXITCODE
