@@ -53,8 +53,7 @@ public class EvidenceScriptsTests
         var folder = Directory.CreateTempSubdirectory("techkit-scripts-").FullName;
         try
         {
-            var names = Program.GetManifestResourceNames().Where(name => name.EndsWith(".ps1", StringComparison.Ordinal)
-                && (name.StartsWith("TechKit.Evidence.", StringComparison.Ordinal) || name.StartsWith("TechKit.CommonRepairs.", StringComparison.Ordinal))).ToList();
+            var names = Program.GetManifestResourceNames().Where(name => name.EndsWith(".ps1", StringComparison.Ordinal)).ToList();
             Assert.Contains("TechKit.Evidence.Collect-SystemEvidence.ps1", names);
             foreach (var name in names)
             {

@@ -10,7 +10,7 @@ public class ScanSetupTests
     public void PrinterIpMustBeAUnicastDottedIpv4Address()
     {
         Assert.True(ScanSetupValidation.IsValidPrinterIp(" 192.168.1.20 "));
-        foreach (var bad in new[] { "", "192.168.1", "192.168.1.256", "192.168.01.20", "printer.local", "0.1.2.3", "127.0.0.1", "224.0.0.1", "255.255.255.255" })
+        foreach (var bad in new[] { "", "192.168.1", "192.168.1.256", "192.168.01.20", "printer.local", "\u0661.2.3.4", "1.2.3.\u0664", "0.1.2.3", "127.0.0.1", "224.0.0.1", "255.255.255.255" })
         {
             Assert.False(ScanSetupValidation.IsValidPrinterIp(bad), bad);
         }

@@ -9,7 +9,7 @@ namespace TechKit.App.ScanSetup;
 /// </summary>
 public static class ScanSetupValidation
 {
-    private static readonly Regex Ipv4 = new(@"^(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)(\.(25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)){3}$");
+    private static readonly Regex Ipv4 = new(@"^(25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9]?[0-9])(\.(25[0-5]|2[0-4][0-9]|1[0-9][0-9]|[1-9]?[0-9])){3}$");
     /// <summary>
     /// A drive letter, then at least one folder name: a drive root is never shared.
     /// </summary>

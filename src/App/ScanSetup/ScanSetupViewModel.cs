@@ -313,8 +313,16 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
         {
             ScanSetupPreflight preflight;
             // The service throws when the worker fails; the step is marked so Run Complete stops.
-            try { preflight = await service.GetPreflightAsync(PrinterIp.Trim(), AccountName.Trim(), FolderPath.Trim(), ShareName.Trim()); }
-            catch (Exception ex) { MarkStepError(0, ex.Message); return; }
+            try
+            {
+                preflight = await service.GetPreflightAsync(PrinterIp.Trim(), AccountName.Trim(), FolderPath.Trim(), ShareName.Trim());
+            }
+            catch (Exception ex)
+            {
+                MarkStepError(0, ex.Message);
+                return;
+            }
+
             lastPreflight = preflight;
             ApplyPreflight(preflight);
             Steps[0].Update(ScanSetupStatus.Ok, "PC and network details collected.");

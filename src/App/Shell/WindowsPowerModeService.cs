@@ -26,7 +26,10 @@ internal sealed class WindowsPowerModeService
     {
         using var key = Registry.LocalMachine.OpenSubKey(PowerSchemesKey);
         if (key?.GetValue(valueName) is not string text || !Guid.TryParse(text, out var overlay))
+        {
             return null;
+        }
+
         return overlay.ToString("D") switch
         {
             "961cc777-2547-4f9d-8174-7d86181b8a7a" => WindowsPowerMode.BestPowerEfficiency,
