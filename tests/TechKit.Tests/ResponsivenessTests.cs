@@ -128,6 +128,7 @@ public class ResponsivenessTests : IDisposable
     [InlineData("missing task", false)]
     [InlineData("no method", false)]
     [InlineData("nothing completed", false)]
+    [InlineData("retry", false)]
     public void OnlyFinishedFullStandardBeforeRunsAreUsable(string change, bool usable)
     {
         var run = Run(DesktopRun.BeforeRepair, 2000, 150);
@@ -140,6 +141,7 @@ public class ResponsivenessTests : IDisposable
             case "missing task": run.Tasks.RemoveAt(0); break;
             case "no method": run.Tasks[0] = run.Tasks[0] with { Method = " " }; break;
             case "nothing completed": run.Tasks = [.. run.Tasks.Select(task => task with { Status = "Skipped" })]; break;
+            case "retry": run.SelectedTestId = "edge.repeat"; break;
         }
 
         Assert.Equal(usable, DesktopCheckViewModel.IsUsableBeforeRun(run));

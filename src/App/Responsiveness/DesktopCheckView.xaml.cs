@@ -312,10 +312,10 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
     {
         // Accepts only the two completed statuses.
         var unavailableChecks = run.Status is "Completed" or "Completed with unavailable tasks/checks";
-        // A comparable before-run needs the same workload, the 20-second baseline, no extended
+        // A full-suite before-run needs the same workload, the 20-second baseline, no extended
         // storage, the current task set, and at least one completed task where every completed
         // task names its method.
-        return run.Classification == DesktopRun.BeforeRepair && unavailableChecks &&
+        return run.Classification == DesktopRun.BeforeRepair && unavailableChecks && run.SelectedTestId is null &&
                run.WorkloadVersion == DesktopRun.Workload && run.BaselineSeconds == DesktopRun.StandardBaselineSeconds &&
                !run.ExtendedStorage && DesktopResults.HasCurrentTaskSet(run) &&
                run.Tasks.Any(DesktopResults.Completed) && run.Tasks.Where(DesktopResults.Completed).All(task => !string.IsNullOrWhiteSpace(task.Method));
