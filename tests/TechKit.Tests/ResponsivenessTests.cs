@@ -48,6 +48,12 @@ public class ResponsivenessTests : IDisposable
         var reopened = DesktopSummary.Rows(after, before).Single(row => row.Category == "Open apps and folder");
         Assert.Equal(Level.Good, reopened.Assessment!.Level);
         Assert.Contains("Before 6 s → this run 3 s; waiting-time reduction 50%", reopened.Meaning);
+        // A retry of edge.repeat that ended before its task: the eight tasks it did not select are
+        // unavailable, the task it never reached is failed.
+        var retry = Run(DesktopRun.BeforeRepair, 2000, 150);
+        retry.SelectedTestId = "edge.repeat";
+        retry.Tasks = [.. retry.Tasks.Select(task => task.Id == "edge.repeat" ? task with { Status = "Skipped", Milliseconds = null, Method = "Run ended before this task." } : task with { Status = "Not run", Milliseconds = null, Method = "Not selected for individual retry" })];
+        Assert.Equal([Level.Unavailable, Level.Failed, Level.Unavailable], DesktopSummary.Rows(retry, null).TakeLast(3).Select(row => row.Assessment!.Level));
         Assert.Contains("Open sample folder: Noticeable wait", string.Join("\n", DesktopResults.Findings(before, null)));
         Assert.Contains("explorer.initial / 2000 / 1000 / Completed; waiting-time reduction 50% / UIA", DesktopResults.Report(after, before));
 

@@ -201,7 +201,7 @@ public static class DesktopRunService
     public static async Task Coordinate(string root, string source, string report)
     {
         var run = JsonSerializer.Deserialize<DesktopRun>(File.ReadAllText(Path.Combine(root, "run.json")))!;
-        run.Tasks = DesktopResults.TaskIds.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id ? "Pending" : "Skipped", null, run.SelectedTestId is null || run.SelectedTestId == id ? "Awaiting execution" : "Not selected for individual retry")).ToList();
+        run.Tasks = DesktopResults.TaskIds.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id ? "Pending" : "Not run", null, run.SelectedTestId is null || run.SelectedTestId == id ? "Awaiting execution" : "Not selected for individual retry")).ToList();
         // folder.copy stays Pending when the selected test is a desktop task, because every
         // desktop task needs the copied samples.
         run.Storage = new[] { "source.read", "system.write", "folder.copy" }.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id || (DesktopResults.TaskIds.Contains(run.SelectedTestId) && id == "folder.copy") ? "Pending" : "Skipped", null, "Preparation/copy prerequisites may still be required for a selected desktop test.")).ToList();
