@@ -153,6 +153,15 @@ public class ResponsivenessTests : IDisposable
         Assert.Equal(usable, DesktopCheckViewModel.IsUsableBeforeRun(run));
     }
 
+    [Fact]
+    public void EachPickerTitleMapsToAnIdTheRunCompares()
+    {
+        var titles = DesktopCatalog.Tests.Select(test => test.ActivityTitle).ToArray();
+        Assert.Equal(titles.Length, titles.Distinct().Count());
+        Assert.Equal(["source.read", "system.write", "folder.copy", .. DesktopResults.TaskIds], titles.Select(title => DesktopCatalog.Tests.FirstOrDefault(test => test.ActivityTitle == title)?.Id));
+        Assert.Null(DesktopCatalog.Tests.FirstOrDefault(test => test.ActivityTitle == "All")?.Id);
+    }
+
     [Theory]
     [InlineData("machine", "Machine identity differs or is unavailable; pairing refused.")]
     [InlineData("retry", "Individual test/retry runs cannot be used for full-suite comparisons.")]
