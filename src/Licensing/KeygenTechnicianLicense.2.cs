@@ -28,8 +28,8 @@ internal sealed partial class KeygenTechnicianLicense
                 isProtected = proof?.ProtectedCertificate is not null;
                 certificate = isProtected ? unprotect ? Unprotect(proof!.ProtectedCertificate) : null : proof?.Entitlement;
                 key = unprotect && proof?.ProtectedKey is { } protectedKey ? Unprotect(protectedKey) : proof?.UsbRefreshToken;
-                // Restores the USB fallback identity that Request stored, before the certificate
-                // bound to it is verified.
+                // Restores the USB fallback identity that Request stored, so a USB copy refreshes
+                // its licence with the identity it was activated with.
                 fallbackIdentity ??= proof?.FallbackIdentity;
             }
             var grant = certificate is null ? null : Inspect(certificate).Grant;

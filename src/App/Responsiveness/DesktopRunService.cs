@@ -204,7 +204,7 @@ public static class DesktopRunService
         run.Tasks = DesktopResults.TaskIds.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id ? "Pending" : "Not run", null, run.SelectedTestId is null || run.SelectedTestId == id ? "Awaiting execution" : "Not selected for individual retry")).ToList();
         // folder.copy stays Pending when the selected test is a desktop task, because every
         // desktop task needs the copied samples.
-        run.Storage = new[] { "source.read", "system.write", "folder.copy" }.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id || (DesktopResults.TaskIds.Contains(run.SelectedTestId) && id == "folder.copy") ? "Pending" : "Skipped", null, "Preparation/copy prerequisites may still be required for a selected desktop test.")).ToList();
+        run.Storage = new[] { "source.read", "system.write", "folder.copy" }.Select(id => new Measurement(id, run.SelectedTestId is null || run.SelectedTestId == id || (DesktopResults.TaskIds.Contains(run.SelectedTestId) && id == "folder.copy") ? "Pending" : "Not run", null, "Preparation/copy prerequisites may still be required for a selected desktop test.")).ToList();
         using var cancel = new CancellationTokenSource();
         // The timer checks for the cancel file written by the parent process every 100 ms.
         using var cancelWatcher = new System.Threading.Timer(_ => { if (File.Exists(Path.Combine(root, "cancel"))) cancel.Cancel(); }, null, 100, 100);
