@@ -45,27 +45,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// </summary>
     private void PreviewToolkitSync()
     {
-        var otherRoot = DetectOtherToolkitRoot();
-        if (otherRoot is null)
+        if (PlanToolkitSync() is not { } plan)
         {
             return;
         }
 
-        ToolkitSyncComparison comparison;
-        List<string> toOther;
-        IReadOnlyList<string> fromOther;
-        try
-        {
-            comparison = CompareToolkitWith(otherRoot);
-            toOther = BuildSyncToOtherFiles(otherRoot, comparison);
-            fromOther = BuildMissingToolFilePlan(otherRoot, comparison).FilesToCopy;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Status = "Could not compare with the other TechKit: " + ex.Message;
-            return;
-        }
-
+        var (otherRoot, comparison, toOther, fromOther) = plan;
         var preview = BuildToolkitSyncPreview(comparison, toOther, fromOther);
         var pathCount = comparison.ReferencedPortablePaths.Count;
         var paths = $"{pathCount} portable path{(pathCount == 1 ? "" : "s")}";
@@ -85,28 +70,13 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     /// </summary>
     private void SyncToolkitToOther()
     {
-        var otherRoot = DetectOtherToolkitRoot();
-        if (otherRoot is null)
+        if (PlanToolkitSync() is not { } plan)
         {
             return;
         }
 
+        var (otherRoot, comparison, files, fromOther) = plan;
         var currentRoot = toolkitRootService.ToolkitRoot;
-        ToolkitSyncComparison comparison;
-        List<string> files;
-        IReadOnlyList<string> fromOther;
-        try
-        {
-            comparison = CompareToolkitWith(otherRoot);
-            files = BuildSyncToOtherFiles(otherRoot, comparison);
-            fromOther = BuildMissingToolFilePlan(otherRoot, comparison).FilesToCopy;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            Status = "Could not compare with the other TechKit: " + ex.Message;
-            return;
-        }
-
         if (TechKitMessageDialog.Show(DialogOwner.Current, "Sync to the other copy",
             $"Copy this menu and {files.Count} missing file{(files.Count == 1 ? "" : "s")} to {otherRoot}?",
             BuildToolkitSyncPreview(comparison, files, fromOther) +
@@ -256,16 +226,39 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// The files Sync adds to the other copy: those of the paths found only here, less volatile
-    /// ones, plus this copy's tool-folder files, less what already exists there.
+    /// Compares with the other copy and lists the files Sync would copy each way. Null when there
+    /// is no other copy or the comparison fails; Status then says why.
     /// </summary>
-    private List<string> BuildSyncToOtherFiles(string otherRoot, ToolkitSyncComparison comparison)
+    private (string OtherRoot, ToolkitSyncComparison Comparison, List<string> ToOther, IReadOnlyList<string> FromOther)? PlanToolkitSync()
+    {
+        var otherRoot = DetectOtherToolkitRoot();
+        if (otherRoot is null)
+        {
+            return null;
+        }
+
+        try
+        {
+            var comparison = CompareToolkitWith(otherRoot);
+            return (otherRoot, comparison, BuildSyncToOtherFiles(comparison), BuildMissingToolFilePlan(otherRoot, comparison).FilesToCopy);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status = "Could not compare with the other TechKit: " + ex.Message;
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The files Sync adds to the other copy: those of the paths found only here (none of them
+    /// exists there), less volatile ones, plus this copy's tool-folder files the other lacks.
+    /// </summary>
+    private List<string> BuildSyncToOtherFiles(ToolkitSyncComparison comparison)
     {
         return ExpandToolkitFiles(toolkitRootService.ToolkitRoot, comparison.CopyToOther)
             .Where(path => !IsVolatileToolFile(path))
             .Concat(comparison.OwnedFolderCopyToOther)
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Where(path => !File.Exists(Path.Combine(otherRoot, path)))
             .ToList();
     }
 
