@@ -1,3 +1,4 @@
+using System.Reflection;
 using TechKit.App.Launcher;
 using Xunit;
 
@@ -124,8 +125,9 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal("Runs TechKit's built-in copy of List-RunningProcesses.ps1.", launcher.GetPathStatus(script));
         Assert.True(launcher.IsPathMissing(elsewhere));
         // Run starts the staged copy of the matched name, with the item's own options.
-        var match = EmbeddedEvidenceScripts.MatchLauncherCommand(EmbeddedEvidenceScripts.PowerShellPath,
-            $"-NoProfile -ExecutionPolicy Bypass -File \"{loose}\" -Days 7", toolkit);
+        var (fileName, arguments) = ((string, string))typeof(ToolLaunchService).GetMethod("GetCommand", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [loose, script.Arguments])!;
+        var match = EmbeddedEvidenceScripts.MatchLauncherCommand(fileName, arguments, toolkit);
         Assert.Equal(("List-RunningProcesses.ps1", " -Days 7"), (Path.GetFileName(match.Groups["path"].Value), match.Groups["options"].Value));
     }
 }

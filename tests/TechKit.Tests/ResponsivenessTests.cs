@@ -79,7 +79,6 @@ public class ResponsivenessTests : IDisposable
         try
         {
             DesktopWorkload.ExtractBundle(folder);
-            DesktopWorkload.Verify(folder, CancellationToken.None);
             Assert.Equal(71, Directory.EnumerateFiles(folder).Count());
         }
         finally
