@@ -433,9 +433,9 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Runs steps 01 to 05 and then writes the technician log. The step methods report failure by
-    /// setting their Steps entry to Error rather than throwing, so the sequence reads
-    /// Steps[n].Status after each call to decide whether to go on.
+    /// Runs steps 01 to 05 and then writes the technician log. The step methods report a failed
+    /// result by setting their Steps entry to Error, so the sequence reads Steps[n].Status after
+    /// each call to decide whether to go on; an exception in a step ends the sequence.
     /// </summary>
     private async Task RunCompleteSetupAsync()
     {
@@ -803,11 +803,11 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
         Status = busyStatus;
         try
         {
-            // Exceptions from work are caught here and only logged. A nested step that throws
-            // therefore returns normally to its caller instead of ending the outer sequence.
+            // Exceptions from work are caught and logged by the outermost call only. A nested step
+            // that throws passes the exception on, so it ends the outer sequence (Run Complete).
             await work();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (wasIdle)
         {
             Status = "Scan setup action failed: " + ex.Message;
             AppendLog(Status);
