@@ -71,8 +71,10 @@ public partial class RuntimeSetupWindow : Window
         StatusText.Text = "Downloading Microsoft Visual C++ Runtime setup...";
         void Apply(string text) => StatusText.Text = text;
         // The Progress instance is created on the UI thread, so reports update StatusText on that
-        // thread.
-        var result = await install(new Progress<string>(Apply));
+        // thread. A setup that throws (its script missing, PowerShell not started) is a failed one.
+        RuntimeInstallResult result;
+        try { result = await install(new Progress<string>(Apply)); }
+        catch (Exception ex) { result = new RuntimeInstallResult(false, false, "Runtime setup did not complete. " + ex.Message); }
         installing = false;
         Progress.IsIndeterminate = false;
         if (result.RestartRequired)
