@@ -751,7 +751,18 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         // After saving, the tree is rebuilt from what LoadTools returns, so the items are
         // replaced. Selection is therefore re-found by title rather than kept by reference.
         NormalizePortablePaths(ToolkitItems);
-        launcherConfigService.SaveTools(ToolkitItems);
+        try
+        {
+            launcherConfigService.SaveTools(ToolkitItems);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            // The file is left as it was. The tree keeps the change, so a later save can still
+            // write it; reloading here would show an empty menu when the drive is gone.
+            Status = $"Could not save the menu: {exception.Message}";
+            return;
+        }
+
         allTools = launcherConfigService.LoadTools();
         RebuildLauncherTree();
         RefreshLauncherFileStateWhenReady();

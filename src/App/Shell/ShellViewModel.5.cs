@@ -633,7 +633,16 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             }
         }
 
-        launcherConfigService.SaveTools(importedTools);
+        try
+        {
+            launcherConfigService.SaveTools(importedTools);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status = "Could not save the imported menu: " + ex.Message;
+            return;
+        }
+
         // The menu is reloaded from disk after saving, so the tree reflects what was actually
         // stored, not the in-memory import.
         allTools = launcherConfigService.LoadTools();
