@@ -77,7 +77,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
     // launch. Explorer is exempt because the /n folder window can be hosted by a shell process
     // that was already running.
     foreach(nint handle in Windows().Where(h=>!existing.Contains(h.ToInt64())))
-   { GetWindowThreadProcessId(handle,out int pid);using Process process=Process.GetProcessById(pid); if(kind!="explorer"&&process.StartTime<launchTime.AddSeconds(-1))continue; string expected=kind=="edge"?"msedge":kind; if(!process.ProcessName.Equals(expected,StringComparison.OrdinalIgnoreCase))continue;
+   { try{ GetWindowThreadProcessId(handle,out int pid);using Process process=Process.GetProcessById(pid); if(kind!="explorer"&&process.StartTime<launchTime.AddSeconds(-1))continue; string expected=kind=="edge"?"msedge":kind; if(!process.ProcessName.Equals(expected,StringComparison.OrdinalIgnoreCase))continue;
          // Edge is deliberately served by a dedicated profile for this run: a window that does not
          // belong to the launched process must carry the exact run profile on its command line,
          // not merely a matching process name or inherited profile value, and later serve our
@@ -92,6 +92,8 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
          // Elapsed time runs from just before Process.Start to the first poll in which one new
          // window passed both identity and content checks.
          clock.Stop(); return new WorkerResponse(new Measurement(request.Id,"Completed",clock.Elapsed.TotalMilliseconds,kind=="explorer"?"Launch request → exact shell folder + expected selectable file (UIA).":kind=="notepad"?"Launch request → selected run-named tab and complete unchanged sample text (UIA); restored tabs untouched.":"Launch request → rendered local-page marker exposed by UIA TextPattern in the run profile."),owned,AppVersion(executable,process));
+     // A window whose process exits at once, or runs elevated, cannot be read; polling goes on.
+     }catch(ArgumentException){}catch(InvalidOperationException){}catch(System.ComponentModel.Win32Exception){}
      }
     // Polls every 75 ms until InitialReadiness has elapsed.
     Thread.Sleep(75);

@@ -133,7 +133,7 @@ public static class DesktopResults {
         // Example: 120, 150, 240 is flagged, because 240 > 180.
         foreach (var m in r.Tasks.Where(t=>t.TrialsMilliseconds is { Count: >=3 })) { var x=m.TrialsMilliseconds!; if (x.Max()>=200 && x.Max()>Math.Max(1,x.Min())*1.5) yield return $"{m.Id}: inconsistent repeated action timings ({string.Join(", ",x.Select(v=>Number(v)))} ms); investigate background activity and repeat the check."; }
         // This prompt appears only when the runs pass every compatibility check.
-        if (before!=null && Compatibility(before,r).Count==0 && r.Tasks.Sum(x=>x.Milliseconds)>before.Tasks.Sum(x=>x.Milliseconds)) yield return "Combined waiting time regressed; review individual tasks, app versions, power and background activity.";
+        if (before!=null && Compatibility(before,r).Count==0 && r.Tasks.Where(Completed).Sum(x=>x.Milliseconds)>before.Tasks.Where(Completed).Sum(x=>x.Milliseconds)) yield return "Combined waiting time regressed; review individual tasks, app versions, power and background activity.";
         var read=r.Storage.FirstOrDefault(x=>x.Id=="source.read"); var write=r.Storage.FirstOrDefault(x=>x.Id=="system.write");
         // Storage prompts need non-empty, non-overlapping source and system disk sets and both
         // measurements completed.
