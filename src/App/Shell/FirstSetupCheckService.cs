@@ -132,9 +132,8 @@ public sealed partial class FirstSetupCheckService
         if (devices.Length == 0)
         {
             // Zero descriptions count as OK only when the output is empty or contains one of these
-            // recognised phrases, including the utility banner.
-            if (result.Output.Contains("Microsoft PnP Utility", StringComparison.OrdinalIgnoreCase)
-                || result.Output.Contains("No devices", StringComparison.OrdinalIgnoreCase)
+            // recognised phrases. The utility banner is printed every time, so it proves nothing.
+            if (result.Output.Contains("No devices", StringComparison.OrdinalIgnoreCase)
                 || result.Output.Contains("No matching devices", StringComparison.OrdinalIgnoreCase)
                 || string.IsNullOrWhiteSpace(result.Output))
             {
@@ -460,6 +459,11 @@ public sealed partial class FirstSetupCheckService
         var profileOneDrive = !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("OneDrive"))
             || Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "OneDrive"));
         var processes = Process.GetProcessesByName("OneDrive");
+        foreach (var process in processes)
+        {
+            process.Dispose();
+        }
+
         // A running OneDrive process means OK even when no profile folder was found.
         if (processes.Length > 0)
         {
