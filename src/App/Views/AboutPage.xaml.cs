@@ -38,11 +38,19 @@ public partial class AboutPage : UserControl
     {
         // UseShellExecute is needed to hand the URL to the default browser. Without it,
         // Process.Start treats the URL as a program to run.
-        System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri)
-            {
-                UseShellExecute = true
-            });
+        try
+        {
+            System.Diagnostics.Process.Start(
+                new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri)
+                {
+                    UseShellExecute = true
+                });
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            TechKit.App.Shell.TechKitMessageDialog.Show(
+                Window.GetWindow(this), "TechKit", $"Windows could not open your browser. Visit {WebsiteText}");
+        }
         e.Handled = true;
     }
 }
