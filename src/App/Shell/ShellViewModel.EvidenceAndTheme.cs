@@ -228,7 +228,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             evidenceCollectionCancellation = cancellation;
             IsCollectingEvidence = true;
             HasEvidenceWarnings = false;
-            // Results are reset before the run because worker messages append to this text at 292.
+            // Results are reset before the run because worker messages append to this text in
+            // UpdateEvidenceStatusFromWorker.
             EvidenceTestResultsText = "";
             OnPropertyChanged(nameof(EvidenceTestResultsText));
             OnPropertyChanged(nameof(HasEvidenceTestResults));
@@ -319,7 +320,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             EvidenceStatus = message;
             // Live assessment lines are appended as they arrive. After completion, the parsed
-            // test-results.json at 240 replaces them.
+            // test-results.json read in RunEvidenceCollectionAsync replaces them.
             if (message.Contains(" assessment:", StringComparison.OrdinalIgnoreCase))
             {
                 EvidenceTestResultsText += message + Environment.NewLine;
@@ -405,8 +406,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         IsRunningEvidenceAnalysis = true;
         EvidenceAnalysisStatus = $"Sending {reviewName.ToLowerInvariant()} to {provider}...";
         Status = "Running AI " + reviewName + "...";
-        // Folder and version are captured before the await, so the check at 378 compares against
-        // the collection this request was built from.
+        // Folder and version are captured before the await, so the version check below compares
+        // against the collection this request was built from.
         var jobFolder = LastEvidenceJobFolder;
         var version = evidenceCollectionVersion;
 
