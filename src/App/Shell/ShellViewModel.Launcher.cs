@@ -292,8 +292,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         {
             // Any shortcut mode other than BeforeRepair is treated as "After repair".
             DesktopCheck.SelectShortcutMode(tool.ResponseShortcut == ResponseShortcutMode.BeforeRepair
-                ? "Before repair"
-                : "After repair");
+                ? DesktopRun.BeforeRepair
+                : DesktopRun.AfterRepair);
             SelectShellPage(ResponsePage);
             return;
         }
