@@ -330,9 +330,8 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         // With more than 8 changes, only the first 8 are listed. Example: 11 changes show 8 lines
         // plus "...and 3 more."
         var suffix = changes.Count > 8 ? $"{Environment.NewLine}...and {changes.Count - 8} more." : "";
-        var owner = DialogOwner.Current;
         var result = TechKitMessageDialog.Show(
-            owner,
+            DialogOwner.Current,
             "Normalize toolkit paths",
             $"Normalize {changes.Count} toolkit path{(changes.Count == 1 ? "" : "s")} in {Path.GetFileName(launcherConfigService.ConfigPath)}?",
             $"{preview}{suffix}{Environment.NewLine}{Environment.NewLine}This only rewrites config paths. It does not copy, delete, or move tools.",
@@ -345,9 +344,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         }
 
         ApplyPortablePathChanges(ToolkitItems);
-        // The title is read before the save so it can be passed to SaveAndReload.
-        var selectedTitle = SelectedTool?.Title;
-        SaveAndReload(selectedTitle, $"Normalized {changes.Count} toolkit path{(changes.Count == 1 ? "" : "s")}.");
+        SaveAndReload(SelectedTool?.Title, $"Normalized {changes.Count} toolkit path{(changes.Count == 1 ? "" : "s")}.");
     }
 
     private IEnumerable<PathNormalizationChange> GetPortablePathChanges(IEnumerable<LauncherTool> tools)
