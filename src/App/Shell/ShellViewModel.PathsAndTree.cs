@@ -805,5 +805,5 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     private void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-    private sealed partial record PathNormalizationChange(string ItemTitle, string FieldName, string OldValue, string NewValue);
+    private sealed record PathNormalizationChange(string ItemTitle, string FieldName, string OldValue, string NewValue);
 }

@@ -55,7 +55,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
         bool LicenseCopied,
         CustomerSync Customers);
 
-    private sealed partial record ToolkitSyncComparison(
+    private sealed record ToolkitSyncComparison(
         IReadOnlyList<string> ReferencedPortablePaths,
         IReadOnlyList<string> CopyFromOther,
         IReadOnlyList<string> CopyToOther,
