@@ -283,7 +283,7 @@ internal static class PaletteFactory
         private static AccentColors DarkFromWindowsAccent(Color source)
         {
             var normalized = SoftenForUi(source);
-            var softStrong = Blend(normalized, Colors.White, 0.28);
+            var primary = Blend(normalized, Colors.White, 0.28);
             // Soft and title bar are pulled toward the shared near-black. The title bar uses the
             // higher share, so it ends up darker than Soft.
             var soft = Blend(normalized, Color.FromRgb(20, 24, 22), 0.64);
@@ -293,8 +293,8 @@ internal static class PaletteFactory
                 Color.FromRgb(20, 28, 24),
                 Color.FromRgb(25, 34, 30),
                 Color.FromRgb(66, 75, 70),
-                softStrong,
-                softStrong,
+                primary,
+                primary,
                 Blend(normalized, Colors.White, 0.52),
                 soft,
                 soft,
