@@ -71,8 +71,7 @@ internal static class WindowsTraceReport
         // resolve any time, including before an id's first event.
         var header = EtwFile.Read(etl, (in EtwFile.Record record) =>
         {
-            var opcode = record.Opcode;
-            if (opcode is < 1 or > 4) return;
+            if (record.Opcode is < 1 or > 4) return;
             if (record.Provider == ThreadProvider && record.Version >= 1 && record.Length >= 8)
                 threads.Observe(record.Int32(4), record.Opcode, record.Time, record.Int32(0));
             if (record.Provider == ProcessProvider && record.Version >= 2 && record.Length >= record.PointerSize + 4)
