@@ -169,7 +169,7 @@ internal static class WindowsTraceReport
         File.WriteAllText(Path.Combine(folder, "capture.json"), JsonSerializer.Serialize(new
         {
             Status = warnings.Count == 0 ? "Completed" : "Partial", RequestedStartUtc = startUtc, RequestedStopUtc = stopUtc,
-            DurationSeconds = (stop - start) / 1e7, header.Processors, EventsLost = header.EventsLost,
+            DurationSeconds = (stop - start) / (double)Second, header.Processors, EventsLost = header.EventsLost,
             BuffersLost = header.BuffersLost, Warnings = warnings,
             CpuUtilizationPercent = switches == 0 ? (double?)null : Math.Round(Percent(totals.Values.Sum(p => p.CpuTicks),
                 stop - start), 2),
