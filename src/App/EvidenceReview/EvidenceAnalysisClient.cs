@@ -477,38 +477,37 @@ internal sealed class EvidenceAnalysisClient(HttpClient? httpClient = null)
             || fileName == "firmware-hardware-identification.csv")
             return -3;
 
-        var name = Path.GetFileName(path);
-        if (name.Equals("hardware-summary.txt", StringComparison.OrdinalIgnoreCase)) return 0;
-        if (name.Equals("video-controllers.txt", StringComparison.OrdinalIgnoreCase)) return 1;
+        if (fileName.Equals("hardware-summary.txt", StringComparison.OrdinalIgnoreCase)) return 0;
+        if (fileName.Equals("video-controllers.txt", StringComparison.OrdinalIgnoreCase)) return 1;
         if (IsPerformanceMode(mode))
         {
-            if (name.Equals("performance-counters.csv", StringComparison.OrdinalIgnoreCase)) return 2;
-            if (name.Equals("process-cpu-delta.csv", StringComparison.OrdinalIgnoreCase)) return 3;
-            if (name.Equals("top-cpu-processes.csv", StringComparison.OrdinalIgnoreCase)) return 4;
-            if (name.Equals("top-memory-processes.csv", StringComparison.OrdinalIgnoreCase)) return 5;
-            if (name.Equals("collection-summary.txt", StringComparison.OrdinalIgnoreCase)) return 6;
-            if (name.Equals("power-plan.txt", StringComparison.OrdinalIgnoreCase)) return 7;
+            if (fileName.Equals("performance-counters.csv", StringComparison.OrdinalIgnoreCase)) return 2;
+            if (fileName.Equals("process-cpu-delta.csv", StringComparison.OrdinalIgnoreCase)) return 3;
+            if (fileName.Equals("top-cpu-processes.csv", StringComparison.OrdinalIgnoreCase)) return 4;
+            if (fileName.Equals("top-memory-processes.csv", StringComparison.OrdinalIgnoreCase)) return 5;
+            if (fileName.Equals("collection-summary.txt", StringComparison.OrdinalIgnoreCase)) return 6;
+            if (fileName.Equals("power-plan.txt", StringComparison.OrdinalIgnoreCase)) return 7;
         }
         if (IsAssessmentMode(mode))
         {
-            if (name.Equals("winsat-formal.log", StringComparison.OrdinalIgnoreCase)) return 2;
+            if (fileName.Equals("winsat-formal.log", StringComparison.OrdinalIgnoreCase)) return 2;
             if (Path.GetExtension(path).Equals(".xml", StringComparison.OrdinalIgnoreCase)) return 3;
-            if (name.Contains("assessment", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("formal", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("winsat", StringComparison.OrdinalIgnoreCase)) return 4;
+            if (fileName.Contains("assessment", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("formal", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("winsat", StringComparison.OrdinalIgnoreCase)) return 4;
         }
         if (IsUpgradeMode(mode))
         {
-            if (name.Equals("memory-modules.txt", StringComparison.OrdinalIgnoreCase)) return 2;
-            if (name.Equals("physical-disks.txt", StringComparison.OrdinalIgnoreCase) ||
-                name.Equals("disk-drives.txt", StringComparison.OrdinalIgnoreCase)) return 3;
-            if (name.Equals("collection-summary.txt", StringComparison.OrdinalIgnoreCase)) return 4;
-            if (name.Contains("hardware", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("memory", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("disk", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("storage", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("video", StringComparison.OrdinalIgnoreCase) ||
-                name.Contains("gpu", StringComparison.OrdinalIgnoreCase)) return 5;
+            if (fileName.Equals("memory-modules.txt", StringComparison.OrdinalIgnoreCase)) return 2;
+            if (fileName.Equals("physical-disks.txt", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Equals("disk-drives.txt", StringComparison.OrdinalIgnoreCase)) return 3;
+            if (fileName.Equals("collection-summary.txt", StringComparison.OrdinalIgnoreCase)) return 4;
+            if (fileName.Contains("hardware", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("memory", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("disk", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("storage", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("video", StringComparison.OrdinalIgnoreCase) ||
+                fileName.Contains("gpu", StringComparison.OrdinalIgnoreCase)) return 5;
         }
         return 100;
     }
