@@ -61,8 +61,7 @@ public static class DesktopResults {
         var json = Path.Combine(directory, "result.json"); var tmp = json + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(run, Json));
         File.Move(tmp, json, true);
-        var text = Report(run, before);
-        File.WriteAllText(Path.Combine(directory, "technician.txt"), text);
+        File.WriteAllText(Path.Combine(directory, "technician.txt"), Report(run, before));
         File.WriteAllText(Path.Combine(directory, "customer.html"), TechKit.App.Responsiveness.DesktopSummary.Html(run, before));
         if (before != null)
             File.WriteAllText(Path.Combine(directory, "selected-before.json"), JsonSerializer.Serialize(before, Json));

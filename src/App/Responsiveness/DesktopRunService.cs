@@ -34,15 +34,14 @@ public static class DesktopRunService
         start.ArgumentList.Add(requestPath);
         start.ArgumentList.Add(responsePath);
         using var process = System.Diagnostics.Process.Start(start) ?? throw new IOException("Could not start desktop helper.");
-        var process_ = process;
         // Records the helper's PID together with its start time, so the cleanup in RunAsync can
         // kill this exact process later without hitting an unrelated process that reused the PID.
-        File.WriteAllText(Path.Combine(request.Root, id + ".helper.json"), JsonSerializer.Serialize(new Helper(process_.Id, process_.StartTime.ToUniversalTime().Ticks)));
+        File.WriteAllText(Path.Combine(request.Root, id + ".helper.json"), JsonSerializer.Serialize(new Helper(process.Id, process.StartTime.ToUniversalTime().Ticks)));
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(timeout);
         try
         {
-            await WaitForHelper(process_, deadline.Token);
+            await WaitForHelper(process, deadline.Token);
             var response = File.Exists(responsePath) ? JsonSerializer.Deserialize<WorkerResponse>(File.ReadAllText(responsePath)) : new WorkerResponse(new Measurement(request.Id, "Failed", null, "Helper exited without a response."), null);
             // Helper-reported times are replaced with parent-side ones, so ExecutionSeconds
             // includes helper startup and JSON exchange.

@@ -176,8 +176,7 @@ public sealed class WindowsResources : IDisposable
     public void Dispose() { if (query != nint.Zero) { PdhCloseQuery(query); query = nint.Zero; } }
     public static string MachineIdentity()
     {
-        string? reason;
-        return MachineIdentity(out reason);
+        return MachineIdentity(out _);
     }
 
     /// <summary>
