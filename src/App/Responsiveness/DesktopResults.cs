@@ -81,7 +81,7 @@ public static class DesktopResults {
     }
     public static string Report(DesktopRun run, DesktopRun? before) {
         var lines = new List<string> {DesktopSummary.Text(run,before),
-            "Reporting guides v1: CPU amber ≥40%, red ≥80%; disk active time amber ≥70%, red ≥90%. Memory amber ≥85%; red ≥95% plus available RAM <512 MiB, commit ≥95%, or page-ins ≥20/s in the same samples. Resource thresholds require at least 3 samples and 60% of the whole baseline; missing samples do not count as quiet. App opening: amber ≥1.5 s, red ≥3 s. Window switching and each repeated action: amber ≥200 ms, red ≥1 s; repeated groups use the slowest recorded trial. Green means below these guides, not a health certificate. Unavailable data is grey; failed/incomplete operations are labelled separately. Successful storage/preparation measurements have no universal speed grade.",
+            DesktopAssessment.Guide,
             $"{run.DisplayName}\nWorkload {run.WorkloadVersion}; machine {run.MachineId}; {run.WindowsBuild}; TechKit {run.ToolVersion}; {run.Power}", Comparison(run,before),
             "TASK / BEFORE ms / THIS RUN ms / STATUS / METHOD" };
         // The Before column reads "Unavailable" when no Before run is paired.
