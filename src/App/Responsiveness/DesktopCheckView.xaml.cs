@@ -311,11 +311,11 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
     internal static bool IsUsableBeforeRun(DesktopRun run)
     {
         // Accepts only the two completed statuses.
-        var unavailableChecks = run.Status is "Completed" or "Completed with unavailable tasks/checks";
+        var completed = run.Status is "Completed" or "Completed with unavailable tasks/checks";
         // A full-suite before-run needs the same workload, the 20-second baseline, no extended
         // storage, the current task set, and at least one completed task where every completed
         // task names its method.
-        return run.Classification == DesktopRun.BeforeRepair && unavailableChecks && run.SelectedTestId is null &&
+        return run.Classification == DesktopRun.BeforeRepair && completed && run.SelectedTestId is null &&
                run.WorkloadVersion == DesktopRun.Workload && run.BaselineSeconds == DesktopRun.StandardBaselineSeconds &&
                !run.ExtendedStorage && DesktopResults.HasCurrentTaskSet(run) &&
                run.Tasks.Any(DesktopResults.Completed) && run.Tasks.Where(DesktopResults.Completed).All(task => !string.IsNullOrWhiteSpace(task.Method));

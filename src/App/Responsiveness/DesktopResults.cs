@@ -108,8 +108,8 @@ public static class DesktopResults {
         lines.Add("\nTop observed process contributors (process I/O includes cached, network and other devices; attribution to the system disk is NOT verified):");
         // Processes are grouped by both pid and name, so a reused pid with a different name stays
         // separate. Descending order puts null CPU means last.
-        foreach (var by in run.Baseline.SelectMany(s=>s.Processes).GroupBy(p=>(p.Pid,p.Name)).Select(g=>new{Key=g.Key,Cpu=Mean(g.Select(p=>p.CpuPercent)),Mem=g.Max(p=>p.MemoryGiB),Io=Mean(g.Select(p=>p.IoMiBPerSecond))}).OrderByDescending(p=>p.Cpu).Take(12))
-            lines.Add($"{by.Key.Name} ({by.Key.Pid}): CPU {Number(by.Cpu)}%; peak working set {Number(by.Mem)} GiB; observed process I/O {Number(by.Io)} MiB/s");
+        foreach (var contributor in run.Baseline.SelectMany(s=>s.Processes).GroupBy(p=>(p.Pid,p.Name)).Select(g=>new{Key=g.Key,Cpu=Mean(g.Select(p=>p.CpuPercent)),Mem=g.Max(p=>p.MemoryGiB),Io=Mean(g.Select(p=>p.IoMiBPerSecond))}).OrderByDescending(p=>p.Cpu).Take(12))
+            lines.Add($"{contributor.Key.Name} ({contributor.Key.Pid}): CPU {Number(contributor.Cpu)}%; peak working set {Number(contributor.Mem)} GiB; observed process I/O {Number(contributor.Io)} MiB/s");
         lines.Add("\nApp versions: " + string.Join("; ",run.AppVersions.Select(x=>x.Key+"="+x.Value)));
         if (before != null) {
             // App versions are compared after sorting by key, so their stored order does not

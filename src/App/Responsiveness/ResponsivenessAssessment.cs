@@ -44,7 +44,7 @@ public static class DesktopAssessment
     }
     public static Rating Task(Measurement task)
     {
-        var base0 = Operation(task); if (base0.Level != Level.Measured) return base0;
+        var operation = Operation(task); if (operation.Level != Level.Measured) return operation;
         var ms = task.Milliseconds!.Value; bool launch = task.Id.EndsWith(".initial", StringComparison.Ordinal);
         // Repeated actions are graded by the slowest of exactly three trials, not the total or
         // mean. For example, trials of 150, 180 and 250 ms give 250, which is a noticeable wait.

@@ -160,7 +160,7 @@ public sealed class WindowsResources : IDisposable
         previous = current; lastSeconds = now;
         // Up to 15 processes, the top 5 by each metric, deduplicated by PID. Null metrics sort
         // last in descending order.
-        var issue = samples.OrderByDescending(p => p.CpuPercent).Take(5).Concat(samples.OrderByDescending(p => p.MemoryGiB).Take(5)).Concat(samples.OrderByDescending(p => p.IoMiBPerSecond).Take(5)).DistinctBy(p => p.Pid).ToList();
+        var topProcesses = samples.OrderByDescending(p => p.CpuPercent).Take(5).Concat(samples.OrderByDescending(p => p.MemoryGiB).Take(5)).Concat(samples.OrderByDescending(p => p.IoMiBPerSecond).Take(5)).DistinctBy(p => p.Pid).ToList();
         var idlePercent = Value("idle");
         var read = Value("read", 1.0 / 1048576); var write = Value("write", 1.0 / 1048576);
         // Bytes / 1024 / 1048576 gives GiB. Available memory is reported in MiB.
@@ -168,7 +168,7 @@ public sealed class WindowsResources : IDisposable
             memoryReadable && memory.TotalPhys > 0 ? 100.0 * (memory.TotalPhys - memory.AvailPhys) / memory.TotalPhys : null,
             memoryReadable ? memory.AvailPhys / 1048576.0 : null, Value("commit"), Value("pages"),
             idlePercent is null ? null : Math.Clamp(100 - idlePercent.Value, 0, 100), read, write,
-            read is > 0 ? Value("rlat", 1000) : null, write is > 0 ? Value("wlat", 1000) : null, Value("queue"), issue);
+            read is > 0 ? Value("rlat", 1000) : null, write is > 0 ? Value("wlat", 1000) : null, Value("queue"), topProcesses);
     }
     /// <summary>
     /// Safe to call repeatedly, because the handle is zeroed after closing.
