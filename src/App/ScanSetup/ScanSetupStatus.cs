@@ -1,6 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Win32;
-
 namespace TechKit.App.ScanSetup;
 
 /// <summary>

@@ -2,13 +2,11 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using TechKit.App.Shell;
-using MessageBoxButton = System.Windows.MessageBoxButton;
 
 namespace TechKit.App.ScanSetup;
 
