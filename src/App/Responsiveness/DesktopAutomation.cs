@@ -160,7 +160,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  /// Size must be set before GetGUIThreadInfo is called. Focus counts when it is the window itself,
  /// its direct parent is the window (2 = GA_PARENT), or its root is the window (3 = GA_ROOT).
  /// </summary>
- private static bool HasWindowKeyboardFocus(nint window){uint thread=GetWindowThreadProcessId(window,out int pid);var info=new GuiThreadInfo{Size=(uint)Marshal.SizeOf<GuiThreadInfo>()};return GetGUIThreadInfo(thread,ref info)&&info.Focus!=IntPtr.Zero&&(info.Focus==window||GetAncestor(info.Focus,2/*GA_PARENT*/)==window||GetAncestor(info.Focus,3/*GA_ROOT*/)==window);}
+ private static bool HasWindowKeyboardFocus(nint window){uint thread=GetWindowThreadProcessId(window,out _);var info=new GuiThreadInfo{Size=(uint)Marshal.SizeOf<GuiThreadInfo>()};return GetGUIThreadInfo(thread,ref info)&&info.Focus!=IntPtr.Zero&&(info.Focus==window||GetAncestor(info.Focus,2/*GA_PARENT*/)==window||GetAncestor(info.Focus,3/*GA_ROOT*/)==window);}
  private static AutomationElement? TextElement(AutomationElement root,string token)
  {
   // Offscreen and disabled providers are skipped. Only the first 8192 characters of each provider
