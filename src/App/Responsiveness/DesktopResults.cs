@@ -12,7 +12,7 @@ public static class DesktopResults {
             reasons.Add("Individual test/retry runs cannot be used for full-suite comparisons.");
         // An empty or missing machine id refuses pairing even when both runs lack one.
         if (string.IsNullOrEmpty(before.MachineId) || before.MachineId != after.MachineId) reasons.Add("Machine identity differs or is unavailable; pairing refused.");
-        if (before.Classification != "Before repair" || after.Classification != "After repair") reasons.Add("Select a Before repair run for an After repair result.");
+        if (before.Classification != DesktopRun.BeforeRepair || after.Classification != DesktopRun.AfterRepair) reasons.Add("Select a Before repair run for an After repair result.");
         if (before.WorkloadVersion != after.WorkloadVersion) reasons.Add("Workload versions differ.");
         if (!HasCurrentTaskSet(before) || !HasCurrentTaskSet(after))
             reasons.Add("Task sets differ or contain missing/duplicate tasks.");
