@@ -1,10 +1,3 @@
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
-
 namespace TechKit.App.Launcher;
 public enum LauncherItemKind { Group, Tool, WindowsApp, Folder, BuiltIn }
 public enum ResponseShortcutMode { BeforeRepair, AfterRepair }

@@ -1,11 +1,3 @@
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using System.Windows.Interop;
-using TechKit.App.ScanSetup;
-
 namespace TechKit.App.Shell;
 
 /// <summary>
