@@ -33,7 +33,7 @@ internal sealed class CustomerSync
         var parts = relative.Split(Path.DirectorySeparatorChar);
         // Only customer\Devices, exactly two levels down, holds device reports. The root itself
         // splits to one empty part.
-        var devices = parts is [_, var customerFolder] && customerFolder.Equals("Devices", StringComparison.OrdinalIgnoreCase);
+        var devices = parts is [_, var subfolder] && subfolder.Equals("Devices", StringComparison.OrdinalIgnoreCase);
         // The .deleted folder is merged first, so deletion markers from both sides exist on both
         // before any report is checked. The other names keep their sorted order.
         foreach (var name in names.OrderBy(n => devices && n.Equals(".deleted", StringComparison.OrdinalIgnoreCase) ? 0 : 1))
