@@ -39,24 +39,24 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
   // returned with the trials completed so far. Success reports their sum, e.g. 12.5 + 9.0 + 10.1 =
   // 31.6 ms.
   string kind=request.Id.Split('.')[0]; if(request.Id.EndsWith(".repeat",StringComparison.Ordinal)) { var trials=new List<double>(); for(int i=0;i<3;i++) { var one=Interact(request,kind,i); if(!DesktopResults.Completed(one.Result))return one with{Result=one.Result with{TrialsMilliseconds=trials}}; trials.Add(one.Result.Milliseconds!.Value); } return new WorkerResponse(new Measurement(request.Id,"Completed",trials.Sum(),"Sum of three already-loaded interactions: "+(kind=="edge"?"InvokePattern button → incremented local document acknowledgement.":kind=="notepad"?"TextPattern caret at character positions 1,2,3 → verified selected range; no edits.":"Alternate small-00/01/00 selection → SelectionItemPattern.IsSelected acknowledgement."),TrialsMilliseconds:trials),request.Window,null); }
-  string root=Path.GetFileName(request.Root),sampleRoot=Path.Combine(request.Root,"samples"); ProcessStartInfo start; string profile,executable;
+  string runFolderName=Path.GetFileName(request.Root),sampleRoot=Path.Combine(request.Root,"samples"); ProcessStartInfo start; string marker,executable;
   if(kind=="notepad") {
    // Launch is refused while any visible Notepad window exists, so existing tabs and documents are
    // never touched.
    if(HasVisibleAppWindow("notepad",out _))return Unsupported(request.Id,"Notepad already open; existing tabs/documents are left untouched.");
    // The sample is named after the run folder, e.g. root ...\X gives samples\X.txt. That folder
    // name becomes the marker matched against the window title and tab name.
-   executable=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"System32","notepad.exe"); string document=Path.Combine(sampleRoot,root+".txt"); if(!File.Exists(document))return Unsupported(request.Id,"Owned text sample was not prepared before baseline."); start=new(executable){UseShellExecute=false};start.ArgumentList.Add(document); profile=root;
+   executable=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"System32","notepad.exe"); string document=Path.Combine(sampleRoot,runFolderName+".txt"); if(!File.Exists(document))return Unsupported(request.Id,"Owned text sample was not prepared before baseline."); start=new(executable){UseShellExecute=false};start.ArgumentList.Add(document); marker=runFolderName;
   }
   else if(kind=="edge") {
    // Program Files (x86) is tried before Program Files. An empty path means neither install
    // exists.
-   executable=new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}.Select(p=>Path.Combine(p,"Microsoft","Edge","Application","msedge.exe")).FirstOrDefault(File.Exists)??""; if(executable.Length==0)return Unsupported(request.Id,"Microsoft Edge installation not found."); start=new(executable){UseShellExecute=false}; foreach(string argument in new[]{"--user-data-dir="+Path.Combine(request.Root,"edge-profile"),"--no-first-run","--no-default-browser-check","--disable-background-networking","--disable-background-mode","--disable-component-update","--disable-sync","--disable-extensions","--new-window",new Uri(Path.Combine(sampleRoot,"sample.html")).AbsoluteUri})start.ArgumentList.Add(argument); profile=Path.Combine(request.Root,"edge-profile");
+   executable=new[]{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}.Select(p=>Path.Combine(p,"Microsoft","Edge","Application","msedge.exe")).FirstOrDefault(File.Exists)??""; if(executable.Length==0)return Unsupported(request.Id,"Microsoft Edge installation not found."); start=new(executable){UseShellExecute=false}; foreach(string argument in new[]{"--user-data-dir="+Path.Combine(request.Root,"edge-profile"),"--no-first-run","--no-default-browser-check","--disable-background-networking","--disable-background-mode","--disable-component-update","--disable-sync","--disable-extensions","--new-window",new Uri(Path.Combine(sampleRoot,"sample.html")).AbsoluteUri})start.ArgumentList.Add(argument); marker=Path.Combine(request.Root,"edge-profile");
   }
   else if(kind=="explorer") {
    // The sample folder path doubles as the marker that ExplorerFolder compares against the shell
    // window's folder.
-   executable=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"explorer.exe"); start=new(executable){UseShellExecute=false}; start.ArgumentList.Add("/n,");start.ArgumentList.Add(sampleRoot);profile=sampleRoot;
+   executable=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"explorer.exe"); start=new(executable){UseShellExecute=false}; start.ArgumentList.Add("/n,");start.ArgumentList.Add(sampleRoot);marker=sampleRoot;
   } else return Unsupported(request.Id,"Unknown task.");
   // Edge's path was already checked, so this guard matters for the fixed Notepad and Explorer
   // paths.
@@ -82,13 +82,13 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
          // belong to the launched process must carry the exact run profile on its command line,
          // not merely a matching process name or inherited profile value, and later serve our
          // unique marker. This is narrower than accepting all Edge windows.
-         if(kind=="edge"&&(started is null||pid!=started.Id)&&!HasProfileCommandLine(pid,profile))continue;
+         if(kind=="edge"&&(started is null||pid!=started.Id)&&!HasProfileCommandLine(pid,marker))continue;
          // Ownership is recorded and persisted as soon as identity holds, before the content
          // checks, so a window that never reaches readiness is still known to cleanup. A failed
          // content check only continues polling, and a later candidate replaces the recorded
          // owner.
          if(kind=="explorer"){if(!ExplorerFolder(handle,sampleRoot))continue;owned=new OwnedWindow(handle.ToInt64(),pid,process.StartTime.ToUniversalTime().Ticks,kind,sampleRoot);PersistOwnership(request.Root,owned);var view=AutomationElement.FromHandle(handle);if(view.FindFirst(TreeScope.Descendants,new PropertyCondition(AutomationElement.NameProperty,"small-00.bin")) is not {} file||!file.TryGetCurrentPattern(SelectionItemPattern.Pattern,out _))continue;}
-         else {var element=AutomationElement.FromHandle(handle);if(kind=="notepad"&&!element.Current.Name.Contains(Path.GetFileName(request.Root),StringComparison.Ordinal))continue;owned=new OwnedWindow(handle.ToInt64(),pid,process.StartTime.ToUniversalTime().Ticks,kind,profile);PersistOwnership(request.Root,owned);if(kind=="notepad"&&!OwnNotepadDocument(element,profile))continue;if(kind=="edge"&&!HasText(element,"TechKit desktop-v1 readiness webpage"))continue;if(kind=="notepad"&&!HasText(element,"TechKit desktop-v1 readiness document"))continue;}
+         else {var element=AutomationElement.FromHandle(handle);if(kind=="notepad"&&!element.Current.Name.Contains(Path.GetFileName(request.Root),StringComparison.Ordinal))continue;owned=new OwnedWindow(handle.ToInt64(),pid,process.StartTime.ToUniversalTime().Ticks,kind,marker);PersistOwnership(request.Root,owned);if(kind=="notepad"&&!OwnNotepadDocument(element,marker))continue;if(kind=="edge"&&!HasText(element,"TechKit desktop-v1 readiness webpage"))continue;if(kind=="notepad"&&!HasText(element,"TechKit desktop-v1 readiness document"))continue;}
          // Elapsed time runs from just before Process.Start to the first poll in which one new
          // window passed both identity and content checks.
          clock.Stop(); return new WorkerResponse(new Measurement(request.Id,"Completed",clock.Elapsed.TotalMilliseconds,kind=="explorer"?"Launch request → exact shell folder + expected selectable file (UIA).":kind=="notepad"?"Launch request → selected run-named tab and complete unchanged sample text (UIA); restored tabs untouched.":"Launch request → rendered local-page marker exposed by UIA TextPattern in the run profile."),owned,AppVersion(executable,process));
@@ -165,8 +165,8 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  {
   // Offscreen and disabled providers are skipped. Only the first 8192 characters of each provider
   // are searched, so a marker beyond that point is not found.
-  var text=new PropertyCondition(AutomationElement.IsTextPatternAvailableProperty,true);
-  foreach(AutomationElement candidate in root.FindAll(TreeScope.Descendants,text))
+  var hasTextPattern=new PropertyCondition(AutomationElement.IsTextPatternAvailableProperty,true);
+  foreach(AutomationElement candidate in root.FindAll(TreeScope.Descendants,hasTextPattern))
    {
     if(candidate.Current.IsOffscreen||!candidate.Current.IsEnabled||!candidate.TryGetCurrentPattern(TextPattern.Pattern,out object? pattern))continue;
     // A modern document editor can wrap one long owned marker across several visual lines, so
@@ -195,7 +195,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
   // A tab counts only when its name starts with marker + ".txt" and it is currently selected. The
   // first such tab is returned.
   foreach(AutomationElement tab in root.FindAll(TreeScope.Descendants,new PropertyCondition(AutomationElement.ControlTypeProperty,ControlType.TabItem)))
-   if(tab.Current.Name.StartsWith(marker+".txt",StringComparison.Ordinal)&&tab.TryGetCurrentPattern(SelectionItemPattern.Pattern,out object? selected)&&((SelectionItemPattern)selected!).Current.IsSelected)return tab; return null;
+   if(tab.Current.Name.StartsWith(marker+".txt",StringComparison.Ordinal)&&tab.TryGetCurrentPattern(SelectionItemPattern.Pattern,out object? pattern)&&((SelectionItemPattern)pattern!).Current.IsSelected)return tab; return null;
  }
  /// <summary>
  /// Only unowned windows (4 = GW_OWNER) with a non-empty title, from a process of that name and
@@ -279,7 +279,7 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
  /// A tabbed Notepad window is not closed as a whole; only the selected owned tab's close button is
  /// invoked. True means a close request was sent, not that the window has closed.
  /// </summary>
- private static bool Close(OwnedWindow w){if(!Validate(w))return false;var e=AutomationElement.FromHandle(new nint(w.Handle));if(w.Kind=="notepad"&&e.FindAll(TreeScope.Descendants,new PropertyCondition(AutomationElement.ControlTypeProperty,ControlType.TabItem)).Count>0){var close=SelectedOwnedTab(e,w.Marker)?.FindFirst(TreeScope.Descendants,new PropertyCondition(AutomationElement.AutomationIdProperty,"CloseButton"));if(close is null||!close.TryGetCurrentPattern(InvokePattern.Pattern,out object? button))return false;((InvokePattern)button!).Invoke();return true;}if(e.TryGetCurrentPattern(WindowPattern.Pattern,out object? p)){((WindowPattern)p!).Close();return true;}return false;}
+ private static bool Close(OwnedWindow w){if(!Validate(w))return false;var e=AutomationElement.FromHandle(new nint(w.Handle));if(w.Kind=="notepad"&&e.FindAll(TreeScope.Descendants,new PropertyCondition(AutomationElement.ControlTypeProperty,ControlType.TabItem)).Count>0){var close=SelectedOwnedTab(e,w.Marker)?.FindFirst(TreeScope.Descendants,new PropertyCondition(AutomationElement.AutomationIdProperty,"CloseButton"));if(close is null||!close.TryGetCurrentPattern(InvokePattern.Pattern,out object? pattern))return false;((InvokePattern)pattern!).Invoke();return true;}if(e.TryGetCurrentPattern(WindowPattern.Pattern,out object? p)){((WindowPattern)p!).Close();return true;}return false;}
 
  /// <summary>Returns this run's validated dedicated Edge profile path.</summary>
  internal static string OwnedBrowserProfile(string root)
@@ -299,9 +299,9 @@ using System; using System.Collections.Generic; using System.Diagnostics; using 
   string profile=OwnedBrowserProfile(request.Root);var candidates=new List<nint>();EnumWindows((h,_)=>{if(IsWindowVisible(h)){var name=new StringBuilder(256);GetClassName(h,name,name.Capacity);if(name.ToString().StartsWith("Chrome_WidgetWin_",StringComparison.Ordinal))candidates.Add(h);}return true;},IntPtr.Zero);bool StillOpen(OwnedWindow window){return IsWindow(new nint(window.Handle))&&GetWindowThreadProcessId(new nint(window.Handle),out int pid)!=0&&pid==window.Pid;}var verifiedProcesses=new Dictionary<(int Pid,long StartTicks),bool>();var owned=new List<OwnedWindow>();var errors=new List<string>();foreach(nint window in candidates){try{GetWindowThreadProcessId(window,out int pid);using var process=Process.GetProcessById(pid);if(!process.ProcessName.Equals("msedge",StringComparison.OrdinalIgnoreCase))continue;long startTicks=process.StartTime.ToUniversalTime().Ticks;if(!verifiedProcesses.TryGetValue((pid,startTicks),out bool profileOwned))verifiedProcesses[(pid,startTicks)]=profileOwned=HasProfileCommandLine(pid,profile);if(!profileOwned)continue;GetWindowThreadProcessId(window,out int currentPid);if(currentPid!=pid||process.HasExited||process.StartTime.ToUniversalTime().Ticks!=startTicks)continue;if(PostMessage(window,0x0010/*WM_CLOSE*/,IntPtr.Zero,IntPtr.Zero))owned.Add(new OwnedWindow(window.ToInt64(),pid,startTicks,"edge",profile));else errors.Add($"Close request for owned Edge window {window} failed (Win32 {Marshal.GetLastWin32Error()}).");}catch(ArgumentException){}catch(InvalidOperationException){}catch(Exception failure){errors.Add("Edge cleanup metadata unavailable: "+failure.Message);}}
   // Waits up to 3 seconds. A window counts as still open while its handle exists and still belongs
   // to the same PID.
-  var wait=Stopwatch.StartNew();while(wait.Elapsed<TimeSpan.FromSeconds(3)&&owned.Any(StillOpen))Thread.Sleep(50);int still=owned.Count(StillOpen);
+  var wait=Stopwatch.StartNew();while(wait.Elapsed<TimeSpan.FromSeconds(3)&&owned.Any(StillOpen))Thread.Sleep(50);int openCount=owned.Count(StillOpen);
   // "Completed" needs at least one closed window, none still open and no errors. Finding no
   // closeable window gives "Unverified".
-  return new WorkerResponse(new Measurement(request.Id,still==0&&owned.Count>0&&errors.Count==0?"Completed":owned.Count==0?"Unverified":"Left open",null,$"Dedicated Edge profile cleanup: {owned.Count-still} window(s) closed, {still} still open. "+"Exact run profile and live window/process identity required; no browser process terminated. "+(owned.Count==0?"No safely identifiable test window found; it may already be closed or ownership may be unavailable. ":"")+string.Join(" ",errors),null,null),null,null);
+  return new WorkerResponse(new Measurement(request.Id,openCount==0&&owned.Count>0&&errors.Count==0?"Completed":owned.Count==0?"Unverified":"Left open",null,$"Dedicated Edge profile cleanup: {owned.Count-openCount} window(s) closed, {openCount} still open. "+"Exact run profile and live window/process identity required; no browser process terminated. "+(owned.Count==0?"No safely identifiable test window found; it may already be closed or ownership may be unavailable. ":"")+string.Join(" ",errors),null,null),null,null);
  }
 }

@@ -353,8 +353,8 @@ public sealed class DesktopCheckViewModel : INotifyPropertyChanged
                 Status = text;
             });
             // The picker shows titles, while the run compares ids; "All" has no id.
-            var selectedTest = DesktopCatalog.Tests.FirstOrDefault(test => test.ActivityTitle == SelectedTest)?.Id;
-            lastRun = await DesktopRunService.RunAsync(EvidenceRoot, Classification, selectedBefore, progress, cancellation.Token, selectedTest);
+            var selectedTestId = DesktopCatalog.Tests.FirstOrDefault(test => test.ActivityTitle == SelectedTest)?.Id;
+            lastRun = await DesktopRunService.RunAsync(EvidenceRoot, Classification, selectedBefore, progress, cancellation.Token, selectedTestId);
             // This rebuilds the folder name in the same timestamp-and-RunId form that Refresh
             // sorts on.
             reportDirectory = Path.Combine(EvidenceRoot, "DesktopResponsiveness", $"{lastRun.Timestamp:yyyyMMdd-HHmmss}-{lastRun.RunId}");

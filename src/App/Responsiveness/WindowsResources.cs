@@ -62,7 +62,7 @@ public sealed class WindowsResources : IDisposable
     private struct PowerStatus { public byte Ac; public byte Flags; public byte Percent; public byte Reserved; public uint Life; public uint FullLife; }
     [StructLayout(LayoutKind.Explicit)]
     private struct CounterValue { [FieldOffset(0)] public uint Status; [FieldOffset(8)] public double Value; }
-    public WindowsResources(string systemVolume)
+    public WindowsResources(string volume)
     {
         // Baseline for the CPU delta in Sample. If this call fails, the fields stay zero and the
         // first reading spans the time since boot.
@@ -76,7 +76,7 @@ public sealed class WindowsResources : IDisposable
         Add("commit", @"\Memory\% Committed Bytes In Use");
         Add("pages", @"\Memory\Pages Input/sec");
         // LogicalDisk instance names have no trailing backslash, so "C:\" becomes "C:".
-        var drive = systemVolume.TrimEnd('\\');
+        var drive = volume.TrimEnd('\\');
         Add("idle", $@"\LogicalDisk({drive})\% Idle Time");
         Add("read", $@"\LogicalDisk({drive})\Disk Read Bytes/sec");
         Add("write", $@"\LogicalDisk({drive})\Disk Write Bytes/sec");
