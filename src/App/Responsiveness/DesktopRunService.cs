@@ -325,9 +325,9 @@ public static class DesktopRunService
                 free = WindowsResources.FreeBytes(AppContext.BaseDirectory);
                 if (free is null || free.Value < 1024UL * 1024 * 128) throw new IOException("At least 128 MiB confirmed free space is required on the source volume.");
                 DesktopWorkload.ExtractBundle(r.Source);
-                File.WriteAllText(marker, "desktop-v1");
+                File.WriteAllText(marker, DesktopRun.Workload);
             }
-            if (File.ReadAllText(marker) != "desktop-v1") throw new IOException("Source workload version marker differs.");
+            if (File.ReadAllText(marker) != DesktopRun.Workload) throw new IOException("Source workload version marker differs.");
             DesktopWorkload.Verify(r.Source, CancellationToken.None);
             return new WorkerResponse(new Measurement(r.Id, "Completed", sw.Elapsed.TotalMilliseconds, "Create missing source samples and verify the fixed desktop-v1 recipe; existing source samples retained. Excludes helper startup and folder-copy timing.", null, null, null, null), null);
         }
