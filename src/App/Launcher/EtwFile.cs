@@ -104,14 +104,14 @@ internal static class EtwFile
             catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
         };
         // Returning 0 stops processing on cancellation or after a handler error.
-        BufferHandler buffer = _ => token.IsCancellationRequested || error != null ? 0u : 1u;
+        BufferHandler bufferHandler = _ => token.IsCancellationRequested || error != null ? 0u : 1u;
         // Mode 0x10000000 makes ETW deliver EVENT_RECORDs, matching Record, to OnRecord.
         LogFile log = new()
         {
             Name = Marshal.StringToHGlobalUni(path),
             Mode = 0x10000000,
             OnRecord = Marshal.GetFunctionPointerForDelegate(safeHandler),
-            OnBuffer = Marshal.GetFunctionPointerForDelegate(buffer)
+            OnBuffer = Marshal.GetFunctionPointerForDelegate(bufferHandler)
         };
         ulong handle = ulong.MaxValue;
         try
@@ -135,7 +135,7 @@ internal static class EtwFile
             Marshal.FreeHGlobal(log.Name);
             // Native code holds both delegates' function pointers until ProcessTrace returns.
             GC.KeepAlive(safeHandler);
-            GC.KeepAlive(buffer);
+            GC.KeepAlive(bufferHandler);
         }
     }
 }
