@@ -75,11 +75,11 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
             return;
         }
 
-        var (otherRoot, comparison, files, fromOther) = plan;
+        var (otherRoot, comparison, toOther, fromOther) = plan;
         var currentRoot = toolkitRootService.ToolkitRoot;
         if (TechKitMessageDialog.Show(DialogOwner.Current, "Sync to the other copy",
-            $"Copy this menu and {files.Count} missing file{(files.Count == 1 ? "" : "s")} to {otherRoot}?",
-            BuildToolkitSyncPreview(comparison, files, fromOther) +
+            $"Copy this menu and {toOther.Count} missing file{(toOther.Count == 1 ? "" : "s")} to {otherRoot}?",
+            BuildToolkitSyncPreview(comparison, toOther, fromOther) +
             "The other copy's menu is replaced by this one. Files are only added; nothing on the other copy is overwritten or deleted.",
             MessageBoxButton.YesNo) != MessageBoxResult.Yes)
         {
@@ -89,7 +89,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
         try
         {
-            var copied = CopyPlannedFiles(currentRoot, otherRoot, files, _ => { });
+            var copied = CopyPlannedFiles(currentRoot, otherRoot, toOther, _ => { });
             // As in a TechKit update, a clone of the menu is normalized so paths into this copy's
             // folder are written relative; the menu in use here is not changed.
             var tools = ToolkitItems.Select(CloneItem).ToList();
