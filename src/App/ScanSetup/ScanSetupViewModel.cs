@@ -412,21 +412,21 @@ public sealed class ScanSetupViewModel : INotifyPropertyChanged
                 return;
             }
 
-            var verify = result.Data;
-            ApplyAccountState(verify?.Account);
-            ApplyShareState(verify?.Share, verify?.FolderExists == true, verify?.FolderHasModifyPermission == true);
+            var verification = result.Data;
+            ApplyAccountState(verification?.Account);
+            ApplyShareState(verification?.Share, verification?.FolderExists == true, verification?.FolderHasModifyPermission == true);
             // The destination counts as verified only when all eight checks hold. A null account
             // or share yields a Warning, not an Error.
-            var ok = verify?.Account?.Exists == true &&
-                     verify.Account.Enabled &&
-                     verify.Account.PasswordNeverExpires &&
-                     verify.FolderExists &&
-                     verify.FolderHasModifyPermission &&
-                     verify.Share?.Exists == true &&
-                     verify.Share.PathMatches &&
-                     verify.Share.HasChangePermission;
+            var ok = verification?.Account?.Exists == true &&
+                     verification.Account.Enabled &&
+                     verification.Account.PasswordNeverExpires &&
+                     verification.FolderExists &&
+                     verification.FolderHasModifyPermission &&
+                     verification.Share?.Exists == true &&
+                     verification.Share.PathMatches &&
+                     verification.Share.HasChangePermission;
             Steps[4].Update(ok ? ScanSetupStatus.Ok : ScanSetupStatus.Warning, ok ? "Scan destination verified." : "Verification found items to review.");
-            AppendLog($"Verified scan destination. Test file: {verify?.TestFileResult ?? "Unknown"}.");
+            AppendLog($"Verified scan destination. Test file: {verification?.TestFileResult ?? "Unknown"}.");
         });
     }
 
