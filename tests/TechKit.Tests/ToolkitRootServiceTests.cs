@@ -14,9 +14,9 @@ public class ToolkitRootServiceTests
         var root = new ToolkitRootService(Root);
         var tool = Path.Combine(Root, "Tools", "a.exe");
 
-        Assert.Equal(Path.Combine("Tools", "a.exe"), root.MakeToolkitRelativePath(" " + tool + " ", allowAbsolutePaths: false));
-        Assert.Equal("notepad.exe", root.MakeToolkitRelativePath("notepad.exe", allowAbsolutePaths: false));
-        Assert.Equal("https://example.com/x", root.MakeToolkitRelativePath("https://example.com/x", allowAbsolutePaths: true));
+        Assert.Equal(Path.Combine("Tools", "a.exe"), root.MakeToolkitRelativePath(" " + tool + " ", mapOtherCopyPaths: false));
+        Assert.Equal("notepad.exe", root.MakeToolkitRelativePath("notepad.exe", mapOtherCopyPaths: false));
+        Assert.Equal("https://example.com/x", root.MakeToolkitRelativePath("https://example.com/x", mapOtherCopyPaths: true));
         Assert.Equal(Path.Combine(root.ApplicationRoot, "techkit-tools.json"), root.ConfigPath);
     }
 
@@ -26,8 +26,8 @@ public class ToolkitRootServiceTests
         var root = new ToolkitRootService(Root);
         var other = Path.Combine(Path.GetTempPath(), "Other", "TechKit", "Tools", "b.exe");
 
-        Assert.Equal(other, root.MakeToolkitRelativePath(other, allowAbsolutePaths: false));
-        Assert.Equal(Path.Combine("Tools", "b.exe"), root.MakeToolkitRelativePath(other, allowAbsolutePaths: true));
+        Assert.Equal(other, root.MakeToolkitRelativePath(other, mapOtherCopyPaths: false));
+        Assert.Equal(Path.Combine("Tools", "b.exe"), root.MakeToolkitRelativePath(other, mapOtherCopyPaths: true));
     }
 
     [Fact]

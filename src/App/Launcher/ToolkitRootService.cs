@@ -97,11 +97,11 @@ internal sealed class ToolkitRootService
     }
 
     /// <summary>
-    /// A fully qualified path under this toolkit becomes relative to it. With allowAbsolutePaths,
+    /// A fully qualified path under this toolkit becomes relative to it. With mapOtherCopyPaths,
     /// as for an imported menu, a path into another copy's TechKit folder becomes relative too.
     /// Anything else (a bare name, a URL, an environment path, a path elsewhere) is returned trimmed.
     /// </summary>
-    public string MakeToolkitRelativePath(string path, bool allowAbsolutePaths)
+    public string MakeToolkitRelativePath(string path, bool mapOtherCopyPaths)
     {
         var trimmed = path.Trim();
         if (!Path.IsPathFullyQualified(trimmed))
@@ -111,7 +111,7 @@ internal sealed class ToolkitRootService
             var relative = Path.GetRelativePath(ToolkitRoot, trimmed);
             return relative == "." ? trimmed : relative;
         }
-        if (allowAbsolutePaths)
+        if (mapOtherCopyPaths)
         {
             var segments = trimmed.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var index = Array.FindLastIndex(segments, segment => segment.Equals("TechKit", StringComparison.OrdinalIgnoreCase));

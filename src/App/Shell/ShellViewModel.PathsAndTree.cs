@@ -303,12 +303,12 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
 
     private string MakePortablePath(string path)
     {
-        return toolkitRootService.MakeToolkitRelativePath(path, allowAbsolutePaths: false);
+        return toolkitRootService.MakeToolkitRelativePath(path, mapOtherCopyPaths: false);
     }
 
     private string NormalizeImportedPath(string path)
     {
-        return toolkitRootService.MakeToolkitRelativePath(path, allowAbsolutePaths: true);
+        return toolkitRootService.MakeToolkitRelativePath(path, mapOtherCopyPaths: true);
     }
 
     /// <summary>
