@@ -129,7 +129,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     private void DeletePerformanceTrace()
     {
         var evidenceDirectory = Path.Combine(toolkitRootService.ToolkitRoot, "Evidence");
-        const string traceFileName = "WindowsPerformance.etl";
+        const string traceFileName = WindowsTraceCapture.FileName;
         // Without a previous job folder, the dialog opens in the Evidence directory with no file
         // preselected.
         var hasLatestTrace = LastEvidenceJobFolder.Length > 0

@@ -97,12 +97,7 @@ public sealed partial class ShellViewModel : INotifyPropertyChanged
     private AccentTheme selectedAccentTheme;
     private string evidenceStatus = "Ready to collect evidence.";
     private string evidenceAnalysisStatus = "Collect evidence, then run an AI review.";
-    /// <summary>
-    /// This starts with the same text as AddEvidenceReviewKeyMessage. Keep the two strings in step
-    /// if either is reworded.
-    /// </summary>
-    private string evidenceReviewSetupMessage =
-        "Add an API key in Settings → AI Evidence Review to enable this feature.";
+    private string evidenceReviewSetupMessage = AddEvidenceReviewKeyMessage;
     private string evidenceAnalysisText = "";
     private string followUpDraft = "";
     private string evidenceAnalysisTechnicianNotes = "";
